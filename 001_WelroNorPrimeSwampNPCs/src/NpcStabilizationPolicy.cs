@@ -1,0 +1,20 @@
+namespace WelroNor.PrimeSwampNPCs;
+
+internal static class NpcStabilizationPolicy {
+    /// <summary>
+    /// The result always starts with iron chest and legs. HelmetIron is the only saved piece kept,
+    /// and at most once.
+    /// </summary>
+    internal static string[] IronVisuals(string[] saved) {
+        var values = new System.Collections.Generic.List<string>{ "ArmorIronChest", "ArmorIronLegs" };
+        foreach (string saved_piece in saved ?? System.Array.Empty<string>())
+            if (saved_piece == "HelmetIron" && !values.Contains(saved_piece)) values.Add(saved_piece);
+        return values.ToArray();
+    }
+    /// <summary>
+    /// A negative saved value becomes the maximum when that is positive. Otherwise it is returned
+    /// unchanged.
+    /// </summary>
+    internal static float NativeHealth(float saved, float maximum)
+        => saved < 0 && maximum > 0 ? maximum : saved;
+}
