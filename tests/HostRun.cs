@@ -1,0 +1,49 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+
+namespace Tests;
+
+/// <summary>
+/// Starts the built host the way a user does, in a private copy of the game folder, with settings
+/// written to the plugins' config files, and returns everything it printed.
+/// </summary>
+internal sealed class HostRun
+{
+    private static readonly string Game = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "game"));
+    internal readonly string Root = Path.Combine(Path.GetTempPath(), "primeswamp-" + Guid.NewGuid().ToString("N"));
+    private readonly Dictionary<string, List<string>> config = new();
+    internal HostRun()
+    {
+        foreach (var file in Directory.GetFiles(Game, "*", SearchOption.AllDirectories))
+        {
+            var relative = Path.GetRelativePath(Game, file);
+            if (relative.StartsWith(Path.Combine("BepInEx", "config"))) continue;
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Root, relative)));
+            File.Copy(file, Path.Combine(Root, relative));
+        }
+    }
+    internal string Plugins => Path.Combine(Root, "BepInEx", "plugins");
+    internal HostRun Without(string pluginFolder) { Directory.Delete(Path.Combine(Plugins, pluginFolder), true); return this; }
+    internal HostRun Set(string guid, string section, string key, string value)
+    {
+        if (!config.TryGetValue(guid, out var lines)) config[guid] = lines = new List<string>();
+        lines.Add("[" + section + "]"); lines.Add(key + " = " + value);
+        return this;
+    }
+    internal string Run(params string[] console) => RunWorld("TestWorld", console);
+    internal string RunWorld(string world, params string[] console)
+    {
+        Directory.CreateDirectory(Path.Combine(Root, "BepInEx", "config"));
+        foreach (var (guid, lines) in config) File.WriteAllLines(Path.Combine(Root, "BepInEx", "config", guid + ".cfg"), lines);
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Root };
+        foreach (var argument in new[] { Path.Combine(Root, "Host.dll"), "-world", world }) start.ArgumentList.Add(argument);
+        using var process = Process.Start(start);
+        var output = process.StandardOutput.ReadToEndAsync(); var error = process.StandardError.ReadToEndAsync();
+        foreach (var line in console) process.StandardInput.WriteLine(line);
+        process.StandardInput.Close();
+        if (!process.WaitForExit(240000)) process.Kill(true);
+        return output.Result + error.Result;
+    }
+}
