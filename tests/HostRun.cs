@@ -25,6 +25,10 @@ internal sealed class HostRun
         }
     }
     internal string Plugins => Path.Combine(Root, "BepInEx", "plugins");
+    /// <summary>
+    /// Rewrites a file of the installed game copy, e.g. a plugin's data file.
+    /// </summary>
+    internal HostRun Edit(string relative, Func<string, string> change) { var path = Path.Combine(Plugins, relative); File.WriteAllText(path, change(File.ReadAllText(path))); return this; }
     internal HostRun Without(string pluginFolder) { Directory.Delete(Path.Combine(Plugins, pluginFolder), true); return this; }
     internal HostRun Set(string guid, string section, string key, string value)
     {

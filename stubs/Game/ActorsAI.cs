@@ -20,7 +20,7 @@ public class BaseAI : MonoBehaviour
     public ZNetView m_nview;
     public Vector3 m_spawnPoint, m_patrolPoint, m_randomMoveTarget, m_lastPathTarget;
     public bool m_patrol, m_alerted, m_moving, m_pathOk = true, m_haveRandomTarget;
-    public float m_randomMoveTimer;
+    public float m_randomMoveTimer, m_idleSoundTimer;
 
     public virtual void Awake()
     {
@@ -148,9 +148,12 @@ public class BaseAI : MonoBehaviour
         if (m_haveRandomTarget && MoveTo(dt, m_randomMoveTarget, 0.5f, false)) m_haveRandomTarget = false;
         if (!m_haveRandomTarget) StopMoving();
     }
-    public void IdleSound()
+    // Every ten idle seconds the creature may make its idle sound.
+    public void IdleSound(float dt)
     {
-        if (m_idleSound != null && UnityEngine.Random.value < m_idleSoundChance * 0.01f) m_idleSound.Create(transform.position, transform.rotation);
+        if ((m_idleSoundTimer += dt) < 10f) return;
+        m_idleSoundTimer = 0f;
+        if (m_idleSound != null && UnityEngine.Random.value < m_idleSoundChance) m_idleSound.Create(transform.position, transform.rotation);
     }
 }
 
@@ -202,7 +205,7 @@ public class MonsterAI : BaseAI
         if (m_alerted && m_calmTimer > 5f) SetAlerted(false);
         Vector3 centre = m_patrol ? m_patrolPoint : m_spawnPoint;
         RandomMovement(dt, centre, true);
-        IdleSound();
+        IdleSound(dt);
         return true;
     }
     // Keeps the current target while it can be perceived, otherwise looks for the nearest enemy once a second.

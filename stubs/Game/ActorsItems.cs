@@ -62,7 +62,7 @@ public class Attack
     public string m_attackAnimation = "";
     public float m_attackRange = 1.5f, m_attackAngle = 90f, m_damageMultiplier = 1f;
     public float m_attackHitTime = 0.4f, m_attackDuration = 1f;
-    public bool m_hitFriendly = true;
+    public bool m_hitFriendly;
     public Humanoid m_character;
     public ItemDrop.ItemData m_weapon, m_ammoItem;
     public Character m_target;

@@ -52,7 +52,7 @@ public static class ActorPrefabs
         GameObject dverger = Creature("Dverger", "Dvergr", Character.Faction.Dverger, 60f, out human, typeof(Humanoid));
         human.m_defaultItems = new[] { s_made["KnifeChitin"] };
         MonsterAI ai = Ai(dverger, 6f, true);
-        ai.m_idleSound = Effects("sfx_dverger_idle"); ai.m_idleSoundChance = 0.5f;
+        ai.m_idleSound = Effects("sfx_dverger_idle"); ai.m_idleSoundChance = 0.5f; ai.m_viewAngle = 160f;
         Add<NpcTalk>(dverger).m_randomGreetFX = Effects("sfx_dverger_greet");
         Drops(dverger, ("Coins", 2, 5));
 
@@ -65,6 +65,9 @@ public static class ActorPrefabs
         human.m_tamed = true; human.m_defaultItems = new[] { s_made["boar_base_attack"] }; human.m_radius = 0.5f;
         Ai(boar, 4f, false);
         Drops(boar, ("RawMeat", 1, 2));
+
+        GameObject gull = Creature("Seagal", "Seagull", Character.Faction.AnimalsVeg, 5f, out human, typeof(Humanoid));
+        Add<AnimalAI>(gull).m_randomMoveRange = 10f;
 
         GameObject boss = Creature("Bonemass", "Bonemass", Character.Faction.Boss, 5000f, out human, typeof(Humanoid));
         human.m_boss = true; human.m_defeatSetGlobalKey = "defeated_bonemass"; human.m_radius = 1.5f; human.m_runSpeed = 3f; human.m_canSwim = false;
