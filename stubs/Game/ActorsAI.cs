@@ -6,7 +6,7 @@ using UnityEngine;
 
 public class BaseAI : MonoBehaviour
 {
-    public enum AggravatedReason { Damage, Building, Theif }
+    public enum AggravatedReason { Damage, Building, Theft }
     public bool m_aggravatable;
     public bool m_avoidWater = true;
     public bool m_avoidLand;
@@ -44,15 +44,15 @@ public class BaseAI : MonoBehaviour
     }
     public virtual bool UpdateAI(float dt) => true;
     public virtual Character GetTargetCreature() => null;
-    // Relations by faction: tamed creatures side with players; the Dverger are neutral to players until aggravated.
+    // Relations by faction: tamed creatures side with players; the Dverger are neutral to players (until aggravated) and to tamed animals.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool IsEnemy(Character a, Character b)
     {
         if (!a || !b || a == b) return false;
         int sa = Side(a), sb = Side(b);
         if (sa == sb) return false;
-        if (sa == 2 && sb == 0) return a.GetBaseAI() && a.GetBaseAI().IsAggravated();
-        if (sb == 2 && sa == 0) return b.GetBaseAI() && b.GetBaseAI().IsAggravated();
+        if (sa == 2 && sb == 0) return b.IsPlayer() && a.GetBaseAI() && a.GetBaseAI().IsAggravated();
+        if (sb == 2 && sa == 0) return a.IsPlayer() && b.GetBaseAI() && b.GetBaseAI().IsAggravated();
         if ((sa == 1 && sb == 3) || (sa == 3 && sb == 1)) return false;
         return true;
     }
@@ -81,13 +81,14 @@ public class BaseAI : MonoBehaviour
         m_alerted = true;
     }
     public bool IsAlerted() => m_alerted;
+    // Sight: in line of sight within view range; beyond hearing range only inside the view cone (unless alerted).
     public bool CanSeeTarget(Character target)
     {
         if (!target || !m_character) return false;
         Vector3 eye = m_character.GetCenterPoint() + Vector3.up * 0.5f, to = target.GetCenterPoint() - eye;
         if (to.magnitude > m_viewRange) return false;
         Vector3 flat = to; flat.y = 0f;
-        if (!m_alerted && flat.sqrMagnitude > 4f && Vector3.Angle(transform.forward, flat) > m_viewAngle * 0.5f) return false;
+        if (!m_alerted && flat.magnitude > m_hearRange && Vector3.Angle(transform.forward, flat) > m_viewAngle * 0.5f) return false;
         return !Physics.Linecast(eye, target.GetCenterPoint(), LayerMask.GetMask("Default", "static_solid", "terrain", "viewblock"), QueryTriggerInteraction.Ignore);
     }
     public bool CanHearTarget(Character target) => target && m_character && Vector3.Distance(target.transform.position, transform.position) <= m_hearRange;
@@ -193,6 +194,8 @@ public class MonsterAI : BaseAI
             if (weapon == null) { StopMoving(); return true; }
             float gap = Vector3.Distance(new Vector3(target.transform.position.x, 0f, target.transform.position.z), new Vector3(transform.position.x, 0f, transform.position.z)) - target.m_radius;
             float range = weapon.m_shared.m_aiAttackRange;
+            Attack swing = weapon.m_shared.m_attack;
+            if (swing != null && swing.m_attackType != Attack.AttackType.Projectile) range = Mathf.Min(range, swing.m_attackRange);
             if (gap > range) { MoveTo(dt, target.transform.position, range + target.m_radius - 0.1f, true); return true; }
             StopMoving();
             m_character.SetLookDir(target.transform.position - transform.position);

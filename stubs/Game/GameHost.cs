@@ -11,6 +11,8 @@ public static class GameHost
     public static long WorldUID;
     public static bool Resetting, Started;
     public static int ZoneReach = 1;
+    // Plans the new world's locations from the game's own table, before mods change it (a world made before they were installed).
+    public static bool PlanLocationsBeforeMods;
 
     public static long StableUID(string name)
     {
@@ -33,9 +35,13 @@ public static class GameHost
         Single<ZNet>("_ZNet");
         new ZDOMan(StableUID("peer:" + worldName) % 1000000000L + 1);
         new ZRoutedRpc();
-        Single<ZNetScene>("_ZNetScene");
-        Single<ZoneSystem>("_ZoneSystem");
+        // The scene's prefab lists are filled before it wakes, as the game's serialized scene is.
+        var scene = new GameObject("_ZNetScene"); scene.SetActive(false);
+        var netScene = scene.AddComponent<ZNetScene>();
+        foreach (var p in Prefabs) (p.GetComponent<ZNetView>() ? netScene.m_prefabs : netScene.m_nonNetViewPrefabs).Add(p);
+        scene.SetActive(true);
         new WorldGenerator((int)WorldUID);
+        Single<ZoneSystem>("_ZoneSystem");
         Single<EnvMan>("_EnvMan");
         Single<MusicMan>("_MusicMan");
         Single<Hud>("_Hud");

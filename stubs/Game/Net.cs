@@ -196,12 +196,14 @@ public class ZPackage
 // Calls a registered handler in this process: the first handler argument is the sender's peer id.
 public static class RpcDispatch
 {
-    public static void Call(Delegate handler, long sender, object[] args)
+    public static void Call(string name, Delegate handler, long sender, object[] args)
     {
-        var ps = handler.Method.GetParameters(); int n = handler.GetType().GetMethod("Invoke").GetParameters().Length;
+        int n = handler.GetType().GetMethod("Invoke").GetParameters().Length;
         var call = new object[n]; call[0] = sender;
         for (int i = 1; i < n; i++) call[i] = i - 1 < (args?.Length ?? 0) ? Copy(args[i - 1]) : null;
-        handler.DynamicInvoke(call);
+        try { handler.DynamicInvoke(call); }
+        catch (System.Reflection.TargetInvocationException e) { Console.WriteLine("RPC " + name + " failed: " + e.InnerException); }
+        catch (ArgumentException e) { Console.WriteLine("RPC " + name + " has wrong arguments: " + e.Message); }
     }
     static object Copy(object a) => a is ZPackage p ? new ZPackage(p.GetArray()) : a;
 }
@@ -221,7 +223,7 @@ public class ZRoutedRpc
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
         if (targetPeerID != Everybody && targetPeerID != ZDOMan.GetSessionID()) return;
-        if (m_functions.TryGetValue(methodName.GetStableHashCode(), out var f)) RpcDispatch.Call(f, ZDOMan.GetSessionID(), parameters);
+        if (m_functions.TryGetValue(methodName.GetStableHashCode(), out var f)) RpcDispatch.Call(methodName, f, ZDOMan.GetSessionID(), parameters);
     }
 }
 
@@ -283,7 +285,7 @@ public class ZNetView : MonoBehaviour
     public void InvokeRPC(long target, string method, params object[] args)
     {
         if (!IsValid() || (target != Everybody && target != ZDOMan.GetSessionID())) return;
-        if (Functions.TryGetValue(method.GetStableHashCode(), out var f)) RpcDispatch.Call(f, ZDOMan.GetSessionID(), args);
+        if (Functions.TryGetValue(method.GetStableHashCode(), out var f)) RpcDispatch.Call(method, f, ZDOMan.GetSessionID(), args);
     }
     public void OnDestroy()
     {

@@ -17,8 +17,6 @@ public class ZNetScene : MonoBehaviour
     public void Awake()
     {
         instance = this;
-        if (m_prefabs.Count == 0 && m_nonNetViewPrefabs.Count == 0)
-            foreach (var p in GameHost.Prefabs) (p.GetComponent<ZNetView>() ? m_prefabs : m_nonNetViewPrefabs).Add(p);
         foreach (var p in m_prefabs.Concat(m_nonNetViewPrefabs)) if (p) m_namedPrefabs[p.name.GetStableHashCode()] = p;
     }
     public static string PrefabName(string name)

@@ -146,7 +146,7 @@ public class ZoneSystem : MonoBehaviour
     public float m_locationSliceMs = 5f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Awake() { instance = this; WorldContent.SetupZoneSystem(this); }
+    public void Awake() { instance = this; WorldContent.SetupZoneSystem(this); if (GameHost.PlanLocationsBeforeMods) GenerateLocations(); }
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
     public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
     public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLowerInvariant());
