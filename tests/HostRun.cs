@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 
 namespace Tests;
 
@@ -14,6 +15,7 @@ internal sealed class HostRun
     private static readonly string Game = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "game"));
     internal readonly string Root = Path.Combine(Path.GetTempPath(), "primeswamp-" + Guid.NewGuid().ToString("N"));
     private readonly Dictionary<string, List<string>> config = new();
+    private readonly List<string> options = new();
     internal HostRun()
     {
         foreach (var file in Directory.GetFiles(Game, "*", SearchOption.AllDirectories))
@@ -29,6 +31,7 @@ internal sealed class HostRun
     /// Rewrites a file of the installed game copy, e.g. a plugin's data file.
     /// </summary>
     internal HostRun Edit(string relative, Func<string, string> change) { var path = Path.Combine(Plugins, relative); File.WriteAllText(path, change(File.ReadAllText(path))); return this; }
+    internal HostRun With(string option) { options.Add(option); return this; }
     internal HostRun Without(string pluginFolder) { Directory.Delete(Path.Combine(Plugins, pluginFolder), true); return this; }
     internal HostRun Set(string guid, string section, string key, string value)
     {
@@ -42,7 +45,7 @@ internal sealed class HostRun
         Directory.CreateDirectory(Path.Combine(Root, "BepInEx", "config"));
         foreach (var (guid, lines) in config) File.WriteAllLines(Path.Combine(Root, "BepInEx", "config", guid + ".cfg"), lines);
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Root };
-        foreach (var argument in new[] { Path.Combine(Root, "Host.dll"), "-world", world }) start.ArgumentList.Add(argument);
+        foreach (var argument in new[] { Path.Combine(Root, "Host.dll"), "-world", world }.Concat(options)) start.ArgumentList.Add(argument);
         using var process = Process.Start(start);
         var output = process.StandardOutput.ReadToEndAsync(); var error = process.StandardError.ReadToEndAsync();
         foreach (var line in console) process.StandardInput.WriteLine(line);

@@ -15,6 +15,8 @@ public static class Program
         {
             if (args[i] == "-world" && i + 1 < args.Length) world = args[++i];
             else if (args[i] == "-nographics") graphics = false;
+            // A world created before the mods were installed: its locations are planned from the game's own table.
+            else if (args[i] == "-oldworld") GameHost.PlanLocationsBeforeMods = true;
             else Console.WriteLine("Ignoring argument " + args[i]);
         }
         Console.WriteLine($"Game host starting: world={world} graphics={graphics} dir={AppContext.BaseDirectory}");
