@@ -29,6 +29,8 @@ public class StartTests
     }
 
     [Theory]
+    [InlineData("professions.json", "a profession without health")]
+    [InlineData("appearance.json", "a colour channel above one")]
     [InlineData("dialogue.json", "a pool with 14 lines")]
     [InlineData("settlements.json", "an unknown profession")]
     [InlineData("settlements.json", "a Swimmer outside the well")]
@@ -43,10 +45,24 @@ public class StartTests
     private static string Mistake(string text, string mistake)
     {
         var json = Newtonsoft.Json.Linq.JObject.Parse(text);
-        if (mistake == "a pool with 14 lines") ((Newtonsoft.Json.Linq.JArray)json["Pools"][0]["Lines"]).RemoveAt(0);
+        if (mistake == "a profession without health") json["Professions"][0]["Health"] = 0;
+        else if (mistake == "a colour channel above one") json["Skin"][0]["R"] = 1.5;
+        else if (mistake == "a pool with 14 lines") ((Newtonsoft.Json.Linq.JArray)json["Pools"][0]["Lines"]).RemoveAt(0);
         else if (mistake == "an unknown profession") json["Locations"][0]["Residents"][0]["Prefab"] = "PrimeBaker";
         else json["Locations"].First(l => (string)l["Location"] == "PrimeSwampHut1")["Residents"][0]["Prefab"] = "PrimeSwimmer";
         return json.ToString();
+    }
+
+    [Theory]
+    [InlineData("PrimeScenery.json", "[\"Rock_3\", \"Rock_3\"]", "Invalid Prime scenery catalog")]
+    [InlineData("PrimeMusic.json", "[]", "Empty Prime music catalog")]
+    [InlineData("PrimeMusic.json", "[{ \"name\": \"morning\", \"clips\": [\"morning\"], \"volume\": -1 }]", "Invalid/duplicate Prime music setting")]
+    public void InvalidRevivalDataStopsItsStart(string file, string text, string message)
+    {
+        var output = new HostRun().Edit(RevivalData + file, _ => text).Run("quit");
+        Assert.Contains(message, output);
+        Assert.DoesNotContain("0.1.14: restored Swamp generation waits", output);
+        Assert.Contains("REGISTERED PrimeFarmer", output);
     }
 
     [Fact]
