@@ -14,7 +14,7 @@ public class StartTests
     [Fact]
     public void BothPluginsLoadRegisterAndAnswer()
     {
-        var output = new HostRun().Run("prime_revival_status", "spawn PrimeFarmer", "wait 3", "find PrimeFarmer", "quit");
+        var output = new HostRun().Run("prime_revival_status", "spawn PrimeFarmer", "wait 40", "find PrimeFarmer", "quit");
         Assert.Contains("Validated all four configuration files", output);
         Assert.Contains("PrimeSwampNPCs 0.1.9", output);
         Assert.Contains("REGISTERED PrimeSettlementWard", output);
@@ -24,7 +24,8 @@ public class StartTests
         Assert.Contains("PRIME_MUSIC_READY entries=", output);
         Assert.Contains("NPC world identity: name=TestWorld; UID=", output);
         Assert.Contains("Revival 0.1.14 visualReady=False contentReady=", output);
-        Assert.Matches(@"FOUND PrimeFarmer", output);
+        Assert.Contains("FOUND PrimeFarmer", output);
+        Assert.Contains("ANIM Swamp Farmer ", output);
         Assert.DoesNotContain("Exception", output);
     }
 
