@@ -90,11 +90,11 @@ public sealed class SettlementManager : MonoBehaviour
         int budget = PrimeSwampNPCsPlugin.SpawnBudget.Value; long now = Now;
         foreach (var anchor in Anchors())
         {
-            string name = anchor.GetString(LocationKey, ""); var zone = ZoneSystem.GetZone(anchor.GetPosition()); var rule = Rule(name);
-            if (rule == null || !PopulationPolicy.Property(anchor.GetLong(ZDOVars.s_creator), anchor.GetString(Key, ""), PopulationPolicy.Identity(name, zone.x, zone.y))) continue;
-            uint seed = (uint)anchor.GetString(Key, "").GetStableHashCode();
+            string name = anchor.GetString(LocationKey, ""), identity = anchor.GetString(Key, ""); var zone = ZoneSystem.GetZone(anchor.GetPosition()); var rule = Rule(name);
+            if (rule == null || !PopulationPolicy.Property(anchor.GetLong(ZDOVars.s_creator), identity, PopulationPolicy.Identity(name, zone.x, zone.y))) continue;
+            uint seed = (uint)identity.GetStableHashCode();
             var plan = anchor.GetString(PlanKey, "").Split(',');
-            if (!PopulationPolicy.ValidPlan(rule, plan)) { uint random = seed; plan = PopulationPolicy.Plan(rule, ref random); anchor.Set(PlanKey, string.Join(",", plan)); PrimeSwampNPCsPlugin.Warn("SETTLEMENT_REPLANNED " + anchor.GetString(Key, "") + " plan=" + string.Join(",", plan)); }
+            if (!PopulationPolicy.ValidPlan(rule, plan)) { uint random = seed; plan = PopulationPolicy.Plan(rule, ref random); anchor.Set(PlanKey, string.Join(",", plan)); PrimeSwampNPCsPlugin.Warn("SETTLEMENT_REPLANNED " + identity + " plan=" + string.Join(",", plan)); }
             var alive = new bool[plan.Length]; int living = 0;
             for (int slot = 0; slot < plan.Length; slot++)
             {
@@ -110,7 +110,7 @@ public sealed class SettlementManager : MonoBehaviour
                 if (issued && !alive[slot])
                 {
                     long missing = PopulationPolicy.MissingDue(due, now, PrimeSwampNPCsPlugin.RespawnSeconds.Value, PrimeSwampNPCsPlugin.SculptorRespawnSeconds.Value, plan[slot]);
-                    if (missing != due) { due = missing; anchor.Set(DueKey + slot, due); PrimeSwampNPCsPlugin.Log("SETTLEMENT_RESIDENT missing " + anchor.GetString(Key, "") + " slot=" + slot + " " + plan[slot] + "; replacement due in " + (due - now) / 10000000L + " s"); }
+                    if (missing != due) { due = missing; anchor.Set(DueKey + slot, due); PrimeSwampNPCsPlugin.Log("SETTLEMENT_RESIDENT missing " + identity + " slot=" + slot + " " + plan[slot] + "; replacement due in " + (due - now) / 10000000L + " s"); }
                 }
                 bool hidden = !Player.IsPlayerInRange(SlotPoint(anchor.GetPosition(), rule, slot, plan.Length, seed), hiddenRadius);
                 if (ResidentLifecycle.Decide(alive[slot], issued, due, now, living, plan.Length, budget, hidden, false) != ResidentAction.Replacement) continue;
