@@ -94,6 +94,8 @@ public static class ActorPrefabs
         Add<Piece>(chest).m_name = "Chest"; Add<Container>(chest); Add<WearNTear>(chest).m_health = 100f; Box(chest, new Vector3(1f, 0.8f, 0.6f), "piece");
         GameObject rock = Root("Rock_3", true, true);
         Add<Destructible>(rock).m_health = 50f; Box(rock, new Vector3(3f, 2f, 3f), "static_solid");
+        GameObject crate = Root("supply_crate", true, true);
+        Add<Container>(crate).m_name = "Crate"; Add<Destructible>(crate).m_health = 30f; Box(crate, new Vector3(0.8f, 0.8f, 0.8f), "piece");
     }
 
     public static T Add<T>(GameObject go) where T : Component => go.AddComponent<T>();

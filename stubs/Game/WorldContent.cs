@@ -55,6 +55,7 @@ public static class WorldContent
     {
         s_into = into; Assets.Clear(); Locations.Clear(); PrimeLocations.Clear(); Vegetation.Clear(); Clutter.Clear();
         var tree = Prefab("SwampTree1"); var bush = Prefab("Bush01_swamp");
+        tree.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Vegetation")) { name = "swamptree_bark", mainTexture = new Texture2D(512, 512) { name = "swamptree_bark_d" } };
         var draugr = Find("Draugr");
         var spawner = Prefab("Spawner_Draugr"); var cs = spawner.AddComponent<CreatureSpawner>(); cs.m_creaturePrefab = draugr;
         var pile = Prefab("Spawner_DraugrPile"); var sa = pile.AddComponent<SpawnArea>(); sa.m_prefabs.Add(new SpawnArea.SpawnData { m_prefab = draugr });

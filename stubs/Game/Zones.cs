@@ -52,7 +52,9 @@ public class WorldGenerator
     public float GetHeight(float x, float z)
     {
         float meadow = 34f + 2f * Mathf.Sin(x / 37f) * Mathf.Cos(z / 41f);
-        float swamp = 30.9f + 0.7f * Mathf.Sin(x / 23f) * Mathf.Cos(z / 29f);
+        // Where the swamp's wave is lowest its banks fall to pools whose floor lies 1.8 m under the water, e.g. around (253, 182).
+        float wave = Mathf.Sin(x / 23f) * Mathf.Cos(z / 29f);
+        float swamp = Mathf.Max(28.2f, 30.9f + 0.7f * wave + 10f * Mathf.Min(0f, wave + 0.5f));
         return Mathf.Lerp(meadow, swamp, Mathf.SmoothStep(0f, 1f, Swampiness(x, z)));
     }
 }
