@@ -14,18 +14,16 @@ namespace Tests;
 public class CombatTests
 {
     private const string Npc = "com.prime.swampnpcs";
-    private static HostRun Settlements() => new HostRun().Without("002_WelroNorPrimeSwampRevival").Set(Npc, "Spawning", "EnableSettlements", "true");
-    private static string Part(string output, string from, string to) { var s = output.Substring(output.IndexOf(from)); return to == null ? s : s.Substring(0, s.IndexOf(to)); }
     private static bool Says(string text, int kind) => NpcReactionPolicy.Professions.Values.Select(p => p[kind - 1]).Append(kind == 1 ? NpcReactionPolicy.Warnings : NpcReactionPolicy.Hostile).SelectMany(l => l).Any(line => text.Contains(": " + line));
 
     [Fact]
     public void SettlersKillAHostileCreatureAndFightBackAnOffender()
     {
-        var output = Settlements().Run("setkey prime_swamp_restored", "location PrimeSwampTower1", "wait 2", "spawn Draugr", "wait 30", "hit PrimeWarrior 5", "wait 10");
-        var defence = Part(output, "> location", "> hit");
+        var output = HostRun.NpcSettlements().Run("setkey prime_swamp_restored", "location PrimeSwampTower1", "wait 2", "spawn Draugr", "wait 30", "hit PrimeWarrior 5", "wait 10");
+        var defence = HostRun.Between(output, "> location", "> hit");
         Assert.Contains("HUD Swamp Warden neutral", defence);
         Assert.Contains("DEATH Draugr", defence);
-        var offence = Part(output, "> hit", null);
+        var offence = HostRun.Between(output, "> hit");
         Assert.Contains("HUD Swamp Warden hostile", offence);
         Assert.Contains("DAMAGE Player -", offence);
         Assert.Matches(new Regex(@"DAMAGE Swamp Warden -[0-4]\.\d health="), offence);
@@ -34,10 +32,10 @@ public class CombatTests
     [Fact]
     public void DamagedPropertyDrawsAWarningAndAFightDrawsThreats()
     {
-        var output = Settlements().Run("setkey prime_swamp_restored", "location PrimeSwampHut8", "wait 2", "spawn supply_crate", "hit wood_wall 5", "wait 21", "hit supply_crate 5", "wait 21", "hit PrimeFarmer 5", "wait 5");
-        Assert.True(Says(Part(output, "> hit wood_wall", "> wait 21"), 1));
-        Assert.True(Says(Part(output, "> hit supply_crate", "> wait 21"), 1));
-        Assert.True(Says(Part(output, "> hit PrimeFarmer", null), 2));
+        var output = HostRun.NpcSettlements().Run("setkey prime_swamp_restored", "location PrimeSwampHut8", "wait 2", "spawn supply_crate", "hit wood_wall 5", "wait 21", "hit supply_crate 5", "wait 21", "hit PrimeFarmer 5", "wait 5");
+        Assert.True(Says(HostRun.Between(output, "> hit wood_wall", "> wait 21"), 1));
+        Assert.True(Says(HostRun.Between(output, "> hit supply_crate", "> wait 21"), 1));
+        Assert.True(Says(HostRun.Between(output, "> hit PrimeFarmer"), 2));
     }
 
     [Fact]
@@ -45,8 +43,8 @@ public class CombatTests
     {
         var output = new HostRun().Run("spawn PrimeFarmer", "wait 2", "hit PrimeFarmer 1000", "wait 5", "find PrimeFarmer", "find Coins", "find Resin");
         Assert.Single(Regex.Matches(output, "DEATH Swamp Farmer"));
-        Assert.Contains("found 0", Part(output, "> find PrimeFarmer", "> find Coins"));
-        Assert.Single(Regex.Matches(Part(output, "> find Coins", null), "FOUND (Coins|Resin) "));
+        Assert.Contains("found 0", HostRun.Between(output, "> find PrimeFarmer", "> find Coins"));
+        Assert.Single(Regex.Matches(HostRun.Between(output, "> find Coins"), "FOUND (Coins|Resin) "));
     }
 
     [Theory]
@@ -57,8 +55,8 @@ public class CombatTests
         var output = new HostRun().Without("002_WelroNorPrimeSwampRevival").Set(Npc, "Spawning", "EnableWilderness", enabled ? "true" : "false")
             .Set(Npc, "Wilderness", "ChancePercent", "100").Set(Npc, "Wilderness", "IntervalSeconds", "60")
             .Run("setkey prime_swamp_restored", "goto -700 150", "wait 600", "find PrimeWarrior", "find PrimeDruid");
-        Assert.Equal(enabled, Part(output, "> find PrimeWarrior", "> find PrimeDruid").Contains("FOUND PrimeWarrior"));
-        Assert.Equal(enabled, Part(output, "> find PrimeDruid", null).Contains("FOUND PrimeDruid"));
+        Assert.Equal(enabled, HostRun.Between(output, "> find PrimeWarrior", "> find PrimeDruid").Contains("FOUND PrimeWarrior"));
+        Assert.Equal(enabled, HostRun.Between(output, "> find PrimeDruid").Contains("FOUND PrimeDruid"));
     }
 
     [Fact]

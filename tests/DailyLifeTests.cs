@@ -18,30 +18,28 @@ public class DailyLifeTests
     private const string Npc = "com.prime.swampnpcs";
     private static readonly NpcConfiguration Data = NpcConfigurationLoader.LoadDirectory(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "001_WelroNorPrimeSwampNPCs", "Data"));
     private static NpcDefinition Profession(string id) => Data.Professions.Professions.Single(p => p.Id == id);
-    private static HostRun NpcOnly() => new HostRun().Without("002_WelroNorPrimeSwampRevival").Set(Npc, "Spawning", "EnableSettlements", "true");
-    private static string Between(string text, string from, string to) { int start = text.IndexOf(from); int end = to == null ? text.Length : text.IndexOf(to, start); return text.Substring(start, end - start); }
     private static string[] Looks(string text) => Regex.Matches(text, @"APPEARANCE_STATE (\S+ model=\S+ clothing=\S* work=\S*) right=(\S+)").Select(m => m.Groups[1].Value + " right=" + m.Groups[2].Value).OrderBy(s => s).ToArray();
 
     [Fact]
     public void ResidentsKeepTheirLookCarryATorchAtNightAndWeaponsInCombat()
     {
-        var output = NpcOnly().Set(Npc, "Appearance", "Diagnostics", "true").Set(Npc, "Torches", "PatrolChance", "1")
+        var output = HostRun.NpcSettlements().Set(Npc, "Appearance", "Diagnostics", "true").Set(Npc, "Torches", "PatrolChance", "1")
             .Run("setkey prime_swamp_restored", "location PrimeSwampHut8", "wait 2", "goto 800 800", "wait 5", "goto 2 2", "wait 2", "wait 1000", "hit PrimeCommoner 5", "wait 5");
-        var first = Looks(Between(output, "> wait 2", "> goto 800 800"));
+        var first = Looks(HostRun.Between(output, "> wait 2", "> goto 800 800"));
         Assert.Equal(3, first.Length);
-        Assert.Equal(first, Looks(Between(output, "> goto 2 2", "> wait 1000")));
-        var night = Looks(Between(output, "> wait 1000", "> hit"));
+        Assert.Equal(first, Looks(HostRun.Between(output, "> goto 2 2", "> wait 1000")));
+        var night = Looks(HostRun.Between(output, "> wait 1000", "> hit"));
         foreach (var look in first) Assert.Contains(look.Substring(0, look.IndexOf(" right=")) + " right=Torch", night);
-        Assert.Matches(@"APPEARANCE_STATE PrimeCommoner model=\S+ clothing=\S* work=Hammer right=(KnifeChitin|AxeIron)", Between(output, "> hit", null));
+        Assert.Matches(@"APPEARANCE_STATE PrimeCommoner model=\S+ clothing=\S* work=Hammer right=(KnifeChitin|AxeIron)", HostRun.Between(output, "> hit"));
     }
 
     [Fact]
     public void CiviliansWalkAndPlayTheirWork()
     {
-        var output = NpcOnly().Run("setkey prime_swamp_restored", "location PrimeSwampHut8", "goto 60 2", "location PrimeSwampBogWitch1", "goto 2 60", "location PrimeSwampStatue1",
+        var output = HostRun.NpcSettlements().Run("setkey prime_swamp_restored", "location PrimeSwampHut8", "goto 60 2", "location PrimeSwampBogWitch1", "goto 2 60", "location PrimeSwampStatue1",
             "goto -60 2", "location PrimeSwampChurch1", "goto 2 -60", "location PrimeSwampTower1", "goto -50 -50", "location PrimeSwampWell1", "goto 2 2", "wait 1", "find Prime", "wait 300", "find Prime",
             "goto 281 182", "location PrimeSwampHut4", "wait 120");
-        string before = Between(output, "> find Prime", "> wait 300"), after = Between(output, "> wait 300", "> goto 281 182");
+        string before = HostRun.Between(output, "> find Prime", "> wait 300"), after = HostRun.Between(output, "> wait 300", "> goto 281 182");
         foreach (var id in new[] { "PrimeFarmer", "PrimeCommoner", "PrimeWitch", "PrimeDruid", "PrimePriest", "PrimeSculptor", "PrimeWarrior", "PrimeSwimmer" })
         {
             var moved = Regex.Matches(after, "FOUND " + id + @" \(.*\)").Select(m => m.Value).ToList();
@@ -52,7 +50,7 @@ public class DailyLifeTests
         foreach (var work in new[] { "Settler swing_hammer", "Bog Witch staff_fireball0", "Druid emote_point", "Priest staff_shield", "Sculptor swing_hammer", "Swamp Warden emote_point" })
             Assert.Contains("ANIM " + work, after);
         // Hut4 stands on the bank of a swamp pool: its fishers cast towards the water.
-        Assert.Contains("ANIM Fisher fishingrod_throw", Between(output, "> goto 281 182", null));
+        Assert.Contains("ANIM Fisher fishingrod_throw", HostRun.Between(output, "> goto 281 182"));
     }
 
     [Fact]
@@ -71,7 +69,7 @@ public class DailyLifeTests
     public void TestWorldOverrideCountsAsRestoredWithoutAKey()
     {
         long uid = GameHost.StableUID("TestWorld");
-        var output = NpcOnly().Set(Npc, "Testing", "EnableRestoredSpawningOverride", "true").Set(Npc, "Testing", "WorldName", "TestWorld").Set(Npc, "Testing", "WorldUID", uid.ToString())
+        var output = HostRun.NpcSettlements().Set(Npc, "Testing", "EnableRestoredSpawningOverride", "true").Set(Npc, "Testing", "WorldName", "TestWorld").Set(Npc, "Testing", "WorldUID", uid.ToString())
             .Run("location PrimeSwampHut8", "wait 2", "listkeys");
         Assert.Single(Regex.Matches(output, "NPC world identity: "));
         Assert.Contains("NPC world identity: name=TestWorld; UID=" + uid + "; temporary test override=True", output);

@@ -20,8 +20,6 @@ public class GenerationTests
     // World "R5", created before the mods were installed, has a vanilla SwampWell1 at (213.4, -892.3) and a
     // StoneTowerRuins04 at (-719.3, 201.7). New world "R7" plans a PrimeSwampHut4 at (211.7, 145.4) and another
     // at (444.1, -13.2).
-    private static HostRun OldWorld() => new HostRun().With("-oldworld").Set("com.prime.swampnpcs", "Spawning", "EnableSettlements", "true");
-    private static readonly string[] Restore = { "spawn Bonemass", "hit Bonemass 100000" };
     private static IEnumerable<(string Name, Vector3 At)> Positions(string text, string pattern) =>
         Regex.Matches(text, pattern + @"\((-?[\d.]+), (-?[\d.]+), (-?[\d.]+)\)").Select(m => (m.Groups[1].Value,
             new Vector3(float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture), 0f, float.Parse(m.Groups[4].Value, CultureInfo.InvariantCulture))));
@@ -29,15 +27,15 @@ public class GenerationTests
     [Fact]
     public void RestoredSwampWaitsThenGeneratesPrimeLocationsWithWaterAndResidents()
     {
-        var output = OldWorld().RunWorld("R5", Restore.Concat(new[] { "goto 213 -892", "wait 30", "find Prime", "goto -719 202", "find SwampTree1" }).ToArray());
-        var waiting = output.Substring(output.IndexOf("> goto 213 -892"), output.IndexOf("ACTIVATION_COMPLETE ready=True") - output.IndexOf("> goto 213 -892"));
+        var output = HostRun.OldWorld().RunWorld("R5", HostRun.KillBonemass.Concat(new[] { "goto 213 -892", "wait 30", "find Prime", "goto -719 202", "find SwampTree1" }).ToArray());
+        var waiting = HostRun.Between(output, "> goto 213 -892", "ACTIVATION_COMPLETE ready=True");
         Assert.DoesNotContain("NEW_ZONE_BEGIN", waiting);
         Assert.Contains("NEW_ZONE_BEGIN zone=(3, -14) restored=True", output);
         Assert.Contains("NEW_ZONE_LOCATION zone=(3, -14) SwampWell1 -> PrimeSwampWell1", output);
         Assert.Contains("BLUEPRINT_END PrimeSwampWell1 factoryVerified=True", output);
         Assert.Matches(@"WELL_WATER initial-generation center=\(213\.\d\d, [\d.]+, -892\.\d\d\) outerRadius=1\.5 coreRadius=1 target=29\.65 vertices=[1-9]", output);
         Assert.Contains("SETTLEMENT_INITIALIZED PrimeSwampWell1|3|-14", output);
-        Assert.Contains("FOUND PrimeSwimmer", output.Substring(output.IndexOf("> find Prime"), output.IndexOf("> goto -719") - output.IndexOf("> find Prime")));
+        Assert.Contains("FOUND PrimeSwimmer", HostRun.Between(output, "> find Prime", "> goto -719"));
         // The tower keeps a clearing of 6 m instead of its exterior radius of 14 m.
         Assert.Contains("BLUEPRINT_END PrimeSwampTower1 factoryVerified=True minimum=13", output);
         var tower = new Vector3(-719.34f, 0f, 201.67f);
@@ -49,7 +47,7 @@ public class GenerationTests
     [Fact]
     public void SwampStaysVanillaUntilRestored()
     {
-        var output = new HostRun().RunWorld("R7", new[] { "wait 5", "prime_revival_ambient", "goto 212 145", "goto 2 2" }.Concat(Restore)
+        var output = new HostRun().RunWorld("R7", new[] { "wait 5", "prime_revival_ambient", "goto 212 145", "goto 2 2" }.Concat(HostRun.KillBonemass)
             .Concat(new[] { "wait 30", "prime_revival_ambient", "goto 444 -13" }).ToArray());
         var before = output.Substring(0, output.IndexOf("RESTORATION_COMMITTED"));
         var after = output.Substring(output.IndexOf("RESTORATION_COMMITTED"));
@@ -84,7 +82,7 @@ public class GenerationTests
     [Fact]
     public void ATamedAnimalProtectsItsSlotAndAWildOneDoesNot()
     {
-        var output = OldWorld().RunWorld("R5", Restore.Concat(new[] { "goto 463 63", "spawn Boar", "goto 243 273", "spawn Seagal", "wait 30", "goto 463 63" }).ToArray());
+        var output = HostRun.OldWorld().RunWorld("R5", HostRun.KillBonemass.Concat(new[] { "goto 463 63", "spawn Boar", "goto 243 273", "spawn Seagal", "wait 30", "goto 463 63" }).ToArray());
         Assert.Contains("NEW_ZONE_LOCATION zone=(4, 4) SwampHut4 -> PrimeSwampHut4", output);
         Assert.Contains("NEW_ZONE_LOCATION_SKIPPED protected persistent content zone=(7, 1)", output);
     }
@@ -92,8 +90,8 @@ public class GenerationTests
     [Fact]
     public void UnverifiedBlueprintGetsNoSettlement()
     {
-        var output = OldWorld().Edit("ExpandWorldData/plugins/Data/blueprints.txt", text => text.Replace("[PrimeSwampWell1] terrain=4", "[PrimeSwampWell1] terrain=4\nPrimeWellCover 0 0 0 0"))
-            .RunWorld("R5", Restore.Concat(new[] { "goto 213 -892", "wait 30", "find Prime" }).ToArray());
+        var output = HostRun.OldWorld().Edit("ExpandWorldData/plugins/Data/blueprints.txt", text => text.Replace("[PrimeSwampWell1] terrain=4", "[PrimeSwampWell1] terrain=4\nPrimeWellCover 0 0 0 0"))
+            .RunWorld("R5", HostRun.KillBonemass.Concat(new[] { "goto 213 -892", "wait 30", "find Prime" }).ToArray());
         Assert.Contains("BLUEPRINT_VERIFY_FAILED PrimeSwampWell1", output);
         Assert.DoesNotContain("SETTLEMENT_INITIALIZED", output);
         Assert.DoesNotContain("FOUND PrimeSwimmer", output);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace Tests;
 
@@ -26,6 +27,20 @@ internal sealed class HostRun
             File.Copy(file, Path.Combine(Root, relative));
         }
     }
+    /// <summary>
+    /// The NPC plugin alone, with settlements enabled.
+    /// </summary>
+    internal static HostRun NpcSettlements() => new HostRun().Without("002_WelroNorPrimeSwampRevival").Set("com.prime.swampnpcs", "Spawning", "EnableSettlements", "true");
+    /// <summary>
+    /// A world created before the mods were installed, with settlements enabled.
+    /// </summary>
+    internal static HostRun OldWorld() => new HostRun().With("-oldworld").Set("com.prime.swampnpcs", "Spawning", "EnableSettlements", "true");
+    internal static readonly string[] KillBonemass = { "spawn Bonemass", "hit Bonemass 100000" };
+    /// <summary>
+    /// The output from the first <paramref name="from"/> up to the next <paramref name="to"/> (null: to the end).
+    /// </summary>
+    internal static string Between(string text, string from, string to = null) { int start = text.IndexOf(from); int end = to == null ? text.Length : text.IndexOf(to, start); return text.Substring(start, end - start); }
+    internal static int Count(string text, string what) => Regex.Matches(text, Regex.Escape(what)).Count;
     internal string Plugins => Path.Combine(Root, "BepInEx", "plugins");
     /// <summary>
     /// Rewrites a file of the installed game copy, e.g. a plugin's data file.

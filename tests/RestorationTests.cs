@@ -15,20 +15,18 @@ namespace Tests;
 /// </summary>
 public class RestorationTests
 {
-    private static readonly string[] Restore = { "spawn Bonemass", "hit Bonemass 100000" };
-    private static int Count(string text, string what) => Regex.Matches(text, Regex.Escape(what)).Count;
 
     [Fact]
     public void BonemassFallRestoresOnceUnderTheCinematicThenActivates()
     {
         // Three hostiles near the player, the kill, a hostile spawned during the event (held), then far away a
         // hostile that swings at the player without hurting him until the release.
-        var output = new HostRun().Run(new[] { "spawn Draugr 3" }.Concat(Restore).Concat(new[] { "wait 4", "spawn Draugr", "wait 1", "find Draugr",
-            "goto 160 0", "spawn Draugr", "wait 15", "listkeys" }).Concat(Restore).Concat(new[] { "wait 10" }).ToArray());
+        var output = new HostRun().Run(new[] { "spawn Draugr 3" }.Concat(HostRun.KillBonemass).Concat(new[] { "wait 4", "spawn Draugr", "wait 1", "find Draugr",
+            "goto 160 0", "spawn Draugr", "wait 15", "listkeys" }).Concat(HostRun.KillBonemass).Concat(new[] { "wait 10" }).ToArray());
         Assert.Contains("HOSTILE_CLEANUP beforeFade=True nativeDeathCompleted=True areas=1 radius=100 removed=3 ", output);
         Assert.Contains("RESTORATION_COMMITTED prime_swamp_restored boss=", output);
         Assert.Contains("found 0", output.Substring(output.IndexOf("> find Draugr")));
-        var cinematic = output.Substring(output.IndexOf("> wait 4"), output.IndexOf("CINEMATIC_RELEASED frame=") - output.IndexOf("> wait 4"));
+        var cinematic = HostRun.Between(output, "> wait 4", "CINEMATIC_RELEASED frame=");
         var order = new[] { "LOADING_SCREEN alpha=0.5", "LOADING_SCREEN alpha=1.0", "MESSAGE An ancient corruption begins to fade…",
             "MESSAGE Slowly, life returns to the wetlands…", "MUSIC morning", "LOADING_SCREEN alpha=0.0" }.Select(line => cinematic.IndexOf(line)).ToArray();
         Assert.DoesNotContain(-1, order);
@@ -37,8 +35,8 @@ public class RestorationTests
         Assert.DoesNotContain("DAMAGE Player", cinematic);
         Assert.Contains("DAMAGE Player", output.Substring(output.IndexOf("CINEMATIC_RELEASED")));
         Assert.Contains("Global keys (2): defeated_bonemass, prime_swamp_restored", output);
-        Assert.Equal(1, Count(output, "RESTORATION_COMMITTED"));
-        Assert.Equal(1, Count(output, "HOSTILE_CLEANUP"));
+        Assert.Equal(1, HostRun.Count(output, "RESTORATION_COMMITTED"));
+        Assert.Equal(1, HostRun.Count(output, "HOSTILE_CLEANUP"));
         // R4: the restored tables and visuals in small units once the cinematic is released.
         Assert.Contains("ACTIVATION_START cinematicReleased=True", output);
         foreach (var unit in new[] { "tables/vegetation", "tables/locations", "tables/ambient-spawns", "environment", "textures/prefab=SwampTree1", "trees/prefab=SwampTree1" })
@@ -58,7 +56,7 @@ public class RestorationTests
     {
         // A scenery name no prefab has; a vegetation file whose configured entries were all removed.
         var output = new HostRun().Edit(file, text => file.EndsWith(".json") ? text.Replace("\"Rock_3\"", "\"Rock_Nowhere\"") :
-            string.Join("\n", text.Split('\n').Where(line => line.StartsWith("#")))).Run(Restore.Concat(new[] { "wait 25", "listkeys" }).ToArray());
+            string.Join("\n", text.Split('\n').Where(line => line.StartsWith("#")))).Run(HostRun.KillBonemass.Concat(new[] { "wait 25", "listkeys" }).ToArray());
         Assert.Contains(message, output);
         if (file.EndsWith(".json"))
         {
@@ -71,7 +69,7 @@ public class RestorationTests
     [Fact]
     public void ConsoleCommandsPrintWhatTheyDescribe()
     {
-        var output = new HostRun().Run(Restore.Concat(new[] { "wait 20", "help", "prime_revival_ambient", "prime_revival_status", "prime_revival_zone", "prime_revival_preflight", "prime_revival_audit" }).ToArray());
+        var output = new HostRun().Run(HostRun.KillBonemass.Concat(new[] { "wait 20", "help", "prime_revival_ambient", "prime_revival_status", "prime_revival_zone", "prime_revival_preflight", "prime_revival_audit" }).ToArray());
         Assert.Contains("prime_revival_status - Read visual/future-generation state; migration permanently absent.", output);
         var ambient = output.Substring(output.IndexOf("> prime_revival_ambient"));
         Assert.Contains("Seagal registered=True", ambient);

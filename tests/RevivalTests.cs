@@ -11,13 +11,12 @@ public class RevivalTests
 {
     // World "R5", created before the mods were installed, has a vanilla SwampHut4 at (242.6, 272.7)
     // and a SwampHut5 at (463.4, 63.4), both in swamp zones not generated yet.
-    private static HostRun OldWorld() => new HostRun().With("-oldworld").Set("com.prime.swampnpcs", "Spawning", "EnableSettlements", "true");
-    private static readonly string[] Restore = { "spawn Bonemass", "hit Bonemass 100000", "wait 30" };
+    private static readonly string[] Restore = HostRun.KillBonemass.Append("wait 30").ToArray();
 
     [Fact]
     public void RestoredGenerationReplacesAVanillaHutWithItsPrimeLocation()
     {
-        var output = OldWorld().RunWorld("R5", Restore.Concat(new[] { "goto 243 273", "wait 5", "prime_revival_audit", "find Prime" }).ToArray());
+        var output = HostRun.OldWorld().RunWorld("R5", Restore.Concat(new[] { "goto 243 273", "wait 5", "prime_revival_audit", "find Prime" }).ToArray());
         Assert.Contains("NEW_ZONE_LOCATION zone=(4, 4) SwampHut4 -> PrimeSwampHut4", output);
         Assert.Contains("BLUEPRINT_END PrimeSwampHut4 factoryVerified=True", output);
         Assert.Contains("PrimeSwampHut4 placed=True position=(242.64, 31.53, 272.68) zoneGenerated=True", output);
@@ -28,7 +27,7 @@ public class RevivalTests
     [Fact]
     public void ProtectedPlayerContentLeavesTheSlotEmpty()
     {
-        var output = OldWorld().RunWorld("R5", "spawn Bonemass", "hit Bonemass 100000", "goto 463 63", "spawn piece_workbench", "wait 30", "prime_revival_audit");
+        var output = HostRun.OldWorld().RunWorld("R5", "spawn Bonemass", "hit Bonemass 100000", "goto 463 63", "spawn piece_workbench", "wait 30", "prime_revival_audit");
         Assert.Contains("NEW_ZONE_LOCATION_SKIPPED protected persistent content zone=(7, 1)", output);
         Assert.DoesNotContain("SwampHut5", output.Substring(output.IndexOf("> prime_revival_audit")));
     }

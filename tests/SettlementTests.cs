@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Text.RegularExpressions;
 using WelroNor.PrimeSwampNPCs;
 using Xunit;
 
@@ -12,15 +11,13 @@ public class SettlementTests
 {
     private static HostRun NpcOnly(bool enabled = true) => new HostRun().Without("002_WelroNorPrimeSwampRevival")
         .Set("com.prime.swampnpcs", "Spawning", "EnableSettlements", enabled ? "true" : "false").Set("com.prime.swampnpcs", "Spawning", "RespawnSeconds", "300");
-    private static int Count(string text, string what) => Regex.Matches(text, Regex.Escape(what)).Count;
 
     [Fact]
     public void LocationGetsResidentsAndADeadOneIsReplacedOutOfSight()
     {
         var output = NpcOnly().Run("setkey prime_swamp_restored", "location PrimeSwampHut8", "wait 2", "find Prime", "hit PrimeCommoner 1000", "goto 700 700", "wait 320", "goto 2 2", "wait 2", "find PrimeCommoner");
         Assert.Contains("SETTLEMENT_INITIALIZED PrimeSwampHut8|0|0 residents=3/3", output);
-        var firstFind = output.Substring(output.IndexOf("> find Prime"));
-        Assert.Equal(2, Count(firstFind.Substring(0, firstFind.IndexOf("> hit")), "FOUND PrimeFarmer"));
+        Assert.Equal(2, HostRun.Count(HostRun.Between(output, "> find Prime", "> hit"), "FOUND PrimeFarmer"));
         Assert.Contains("DEATH", output);
         Assert.Contains("SETTLEMENT_RESIDENT replaced PrimeSwampHut8|0|0 slot=2 PrimeCommoner", output);
         Assert.Contains("FOUND PrimeCommoner", output.Substring(output.IndexOf("> find PrimeCommoner")));
@@ -50,10 +47,10 @@ public class SettlementTests
         var output = NpcOnly().Set("com.prime.swampnpcs", "Spawning", "MaximumNewResidentsPerPass", "1")
             .Run("setkey prime_swamp_restored", "location PrimeSwampHut8", "wait 2", "hit PrimeFarmer 1000", "wait 1", "hit PrimeFarmer 1000", "wait 320", "goto 700 700", "wait 10", "wait 10");
         var parts = output.Split("> wait 10");
-        Assert.Equal(2, Count(parts[0], "SETTLEMENT_RESIDENT missing"));
-        Assert.Equal(0, Count(parts[0], "SETTLEMENT_RESIDENT replaced"));
-        Assert.Equal(1, Count(parts[1], "SETTLEMENT_RESIDENT replaced"));
-        Assert.Equal(1, Count(parts[2], "SETTLEMENT_RESIDENT replaced"));
+        Assert.Equal(2, HostRun.Count(parts[0], "SETTLEMENT_RESIDENT missing"));
+        Assert.Equal(0, HostRun.Count(parts[0], "SETTLEMENT_RESIDENT replaced"));
+        Assert.Equal(1, HostRun.Count(parts[1], "SETTLEMENT_RESIDENT replaced"));
+        Assert.Equal(1, HostRun.Count(parts[2], "SETTLEMENT_RESIDENT replaced"));
     }
 
     [Fact]

@@ -43,7 +43,7 @@ public class Character : MonoBehaviour, IDestructible
         m_lastPosition = transform.position;
         if (!s_characters.Contains(this)) s_characters.Add(this);
         // A creature that comes tamed keeps that on its ZDO, as a taming would write it.
-        if (m_tamed && IsOwner() && !Zdo().GetBool("tamed")) Zdo().Set("tamed", true);
+        if (m_tamed && IsOwner()) Zdo().Set("tamed", true);
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Start() { m_lastPosition = transform.position; }
