@@ -22,8 +22,8 @@ public sealed class SettlementManager : MonoBehaviour
     private const string Key = "PrimeNPC_settlement", LocationKey = "PrimeNPC_location", PlanKey = "PrimeNPC_plan", ResidentKey = "PrimeNPC_resident", DueKey = "PrimeNPC_due";
     private const long PassTicks = 10L * 10000000L;
     private long nextPass;
+    private ZNet passWorld;
     internal static string LocationName(ZoneSystem.ZoneLocation location) => string.IsNullOrEmpty(location.m_prefabName) ? location.m_name : location.m_prefabName;
-    private static long Now => ZNet.instance.GetTime().Ticks;
     private static bool Server => ZNet.instance && ZNet.instance.IsServer() && ZDOMan.instance != null && ZoneSystem.instance;
     private void Awake() { Live = this; }
     private void OnDestroy() { if (Live == this) Live = null; }
@@ -55,7 +55,7 @@ public sealed class SettlementManager : MonoBehaviour
         anchor.Set(Key, identity); anchor.Set(LocationKey, name); anchor.Set(PlanKey, string.Join(",", plan));
         int living = 0;
         for (int slot = 0; slot < plan.Length; slot++)
-            if (ResidentLifecycle.Decide(false, false, 0L, Now, living, plan.Length, 0, false, true) == ResidentAction.Initial && Create(anchor, rule, plan, slot, seed, "created")) living++;
+            if (ResidentLifecycle.Decide(false, false, 0L, NpcRuntime.Now, living, plan.Length, 0, false, true) == ResidentAction.Initial && Create(anchor, rule, plan, slot, seed, "created")) living++;
         PrimeSwampNPCsPlugin.Log("SETTLEMENT_INITIALIZED " + identity + " residents=" + living + "/" + plan.Length + " plan=" + string.Join(",", plan));
     }
     /// <summary>
@@ -77,8 +77,10 @@ public sealed class SettlementManager : MonoBehaviour
     }
     private void Update()
     {
-        if (!Server || PrimeSwampNPCsPlugin.Settlements == null || !PrimeSwampNPCsPlugin.SettlementSpawning.Value || Now < nextPass) return;
-        nextPass = Now + PassTicks;
+        // A newly loaded world's clock may be behind the last one's.
+        if (passWorld != ZNet.instance) { nextPass = 0L; passWorld = ZNet.instance; }
+        if (!Server || PrimeSwampNPCsPlugin.Settlements == null || !PrimeSwampNPCsPlugin.SettlementSpawning.Value || NpcRuntime.Now < nextPass) return;
+        nextPass = NpcRuntime.Now + PassTicks;
         Maintain();
     }
     /// <summary>
@@ -87,7 +89,7 @@ public sealed class SettlementManager : MonoBehaviour
     /// </summary>
     internal static void Maintain()
     {
-        int budget = PrimeSwampNPCsPlugin.SpawnBudget.Value; long now = Now;
+        int budget = PrimeSwampNPCsPlugin.SpawnBudget.Value; long now = NpcRuntime.Now;
         foreach (var anchor in Anchors())
         {
             string name = anchor.GetString(LocationKey, ""), identity = anchor.GetString(Key, ""); var zone = ZoneSystem.GetZone(anchor.GetPosition()); var rule = Rule(name);
