@@ -13,7 +13,6 @@ namespace BepInEx.Configuration
         public Type ValueType { get; }
         protected AcceptableValueBase(Type valueType) => ValueType = valueType;
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -31,7 +30,6 @@ namespace BepInEx.Configuration
             var v = (T)value;
             return v.CompareTo(MinValue) < 0 ? MinValue : v.CompareTo(MaxValue) > 0 ? MaxValue : v;
         }
-        public override bool IsValid(object value) => Equals(Clamp(value), value);
         public override string ToDescriptionString() =>
             "# Acceptable value range: From " + ConfigFile.Format(MinValue) + " to " + ConfigFile.Format(MaxValue);
     }
@@ -102,7 +100,6 @@ namespace BepInEx.Configuration
         private readonly BepInPlugin owner;
         private bool loading;
         public string ConfigFilePath { get; }
-        public IReadOnlyList<ConfigEntryBase> Entries => entries;
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
         {

@@ -6,7 +6,7 @@ using UnityEngine;
 
 public class BaseAI : MonoBehaviour
 {
-    public enum AggravatedReason { Damage, Building, Theft }
+    public enum AggravatedReason { Damage }
     public bool m_aggravatable;
     public bool m_avoidWater = true;
     public bool m_avoidLand;
@@ -80,7 +80,6 @@ public class BaseAI : MonoBehaviour
         if (attacker.IsPlayer() && m_aggravatable) SetAggravated(true, AggravatedReason.Damage);
         m_alerted = true;
     }
-    public bool IsAlerted() => m_alerted;
     // Sight: in line of sight within view range; beyond hearing range only inside the view cone (unless alerted).
     public bool CanSeeTarget(Character target)
     {
@@ -263,11 +262,11 @@ public class AnimalAI : BaseAI
     }
 }
 
-public class StaticTarget : MonoBehaviour { public bool m_primaryTarget = true; }
+public class StaticTarget : MonoBehaviour { }
 
 public class Pathfinding : MonoBehaviour
 {
-    public enum AgentType { Humanoid, HumanoidNoSwim, HumanoidBig, Wolf, TrollSize }
+    public enum AgentType { Humanoid, HumanoidNoSwim }
     public static Pathfinding instance;
     public float m_maxStep = 1.5f;
     public void Awake() { instance = this; }

@@ -21,7 +21,7 @@ public class PrivateArea : MonoBehaviour
 
 public class EffectArea : MonoBehaviour
 {
-    [Flags] public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4, Burning = 8, Teleport = 16, NoMonsters = 32, WarmCozyArea = 64, PrivateProperty = 128 }
+    [Flags] public enum Type { None = 0, PlayerBase = 4 }
     public static List<EffectArea> s_allAreas = new List<EffectArea>();
     public Type m_type = Type.None;
     public void Awake() { if (!s_allAreas.Contains(this)) s_allAreas.Add(this); }
@@ -108,7 +108,6 @@ public class Piece : MonoBehaviour
     }
     public void SetCreator(long uid) { if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set("creator", uid); }
     public long GetCreator() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetLong("creator", 0L) : 0L;
-    public bool IsPlacedByPlayer() => GetCreator() != 0L;
 }
 
 public class Container : MonoBehaviour
@@ -117,12 +116,11 @@ public class Container : MonoBehaviour
     public int m_width = 5, m_height = 2;
     public Inventory m_inventory;
     public void Awake() { m_inventory = new Inventory(m_name, m_width, m_height); }
-    public Inventory GetInventory() => m_inventory;
 }
 
-public class Ship : MonoBehaviour { public float m_health = 500f; }
-public class Plant : MonoBehaviour { public float m_growTime = 3000f; public GameObject[] m_grownPrefabs = new GameObject[0]; }
-public class TerrainComp : MonoBehaviour { public float m_size = 64f; }
-public class TreeBase : MonoBehaviour { public float m_health = 100f; public GameObject m_logPrefab; }
-public class TreeLog : MonoBehaviour { public float m_health = 60f; }
-public class Pickable : MonoBehaviour { public GameObject m_itemPrefab; public int m_amount = 1; public bool m_picked; }
+public class Ship : MonoBehaviour { }
+public class Plant : MonoBehaviour { }
+public class TerrainComp : MonoBehaviour { }
+public class TreeBase : MonoBehaviour { }
+public class TreeLog : MonoBehaviour { }
+public class Pickable : MonoBehaviour { }

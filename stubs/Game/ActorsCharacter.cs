@@ -8,7 +8,7 @@ public interface IDestructible { void Damage(HitData hit); }
 
 public class Character : MonoBehaviour, IDestructible
 {
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger }
+    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Boss, Dverger }
     public static List<Character> s_characters = new List<Character>();
     public string m_name = "";
     public string m_group = "";
@@ -159,8 +159,8 @@ public class Character : MonoBehaviour, IDestructible
 
 public class Humanoid : Character
 {
-    [Serializable] public class ItemSet { public string m_name = ""; public GameObject[] m_items = new GameObject[0]; }
-    [Serializable] public class RandomItem { public GameObject m_prefab; public float m_chance = 0.5f; }
+    [Serializable] public class ItemSet { public string m_name = ""; }
+    [Serializable] public class RandomItem { }
     public GameObject[] m_defaultItems = new GameObject[0];
     public GameObject[] m_randomWeapon = new GameObject[0];
     public GameObject[] m_randomArmor = new GameObject[0];

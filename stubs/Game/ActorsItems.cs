@@ -9,15 +9,14 @@ public class ItemDrop : MonoBehaviour
     [Serializable]
     public class ItemData
     {
-        public enum ItemType { None, Material, Consumable, OneHandedWeapon, TwoHandedWeapon, Bow, Shield, Helmet, Chest, Legs, Shoulder, Ammo, Torch, Tool, Customization, Trophy, Misc }
-        public enum AiTarget { Enemy, FriendHurt, Friend }
+        public enum ItemType { Material, OneHandedWeapon, TwoHandedWeapon, Bow, Shield, Helmet, Chest, Legs, Shoulder, Ammo, Torch, Tool, Customization, Misc }
+        public enum AiTarget { Enemy }
         [Serializable]
         public class SharedData
         {
             public string m_name = "";
             public ItemType m_itemType = ItemType.Misc;
             public int m_maxStackSize = 1;
-            public float m_weight = 1f;
             public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
             public HitData.DamageTypes m_damages;
@@ -26,8 +25,7 @@ public class ItemDrop : MonoBehaviour
             public AiTarget m_aiTargetType = AiTarget.Enemy;
             public Material m_armorMaterial;
             public string m_ammoType = "";
-            public float m_armor, m_armorPerLevel = 1f, m_blockPower;
-            public float m_movementModifier;
+            public float m_armor, m_armorPerLevel = 1f;
             public List<HitData.DamageModPair> m_damageModifiers = new List<HitData.DamageModPair>();
             public StatusEffect m_equipStatusEffect, m_setStatusEffect;
             public string m_setName = "";
@@ -36,7 +34,6 @@ public class ItemDrop : MonoBehaviour
         public SharedData m_shared = new SharedData();
         public GameObject m_dropPrefab;
         public int m_stack = 1, m_quality = 1;
-        public float m_durability = 100f;
         public bool m_equipped;
         public float m_lastAttackTime;
         public ItemData Clone() => (ItemData)MemberwiseClone();
@@ -57,7 +54,7 @@ public class ItemDrop : MonoBehaviour
 [Serializable]
 public class Attack
 {
-    public enum AttackType { Horizontal, Vertical, Projectile, None }
+    public enum AttackType { Horizontal, Projectile }
     public AttackType m_attackType = AttackType.Horizontal;
     public string m_attackAnimation = "";
     public float m_attackRange = 1.5f, m_attackAngle = 90f, m_damageMultiplier = 1f;
@@ -149,10 +146,9 @@ public class StatusEffect { public string m_name = ""; }
 [Serializable]
 public class HitData
 {
-    public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Self, Structural }
+    public enum HitType { EnemyHit, PlayerHit }
     public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
-    [Flags] public enum DamageType { Blunt = 1, Slash = 2, Pierce = 4, Chop = 8, Pickaxe = 16, Fire = 32, Frost = 64, Lightning = 128, Poison = 256, Spirit = 512 }
-    [Serializable] public struct DamageModPair { public DamageType m_type; public DamageModifier m_modifier; }
+    [Serializable] public struct DamageModPair { }
     [Serializable]
     public struct DamageModifiers
     {

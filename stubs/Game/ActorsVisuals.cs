@@ -89,12 +89,11 @@ public class ZSyncAnimation : MonoBehaviour
     }
 }
 
-public class ZSyncTransform : MonoBehaviour { public bool m_syncPosition = true, m_syncRotation = true; }
-public class FootStep : MonoBehaviour { public float m_footstepCullDistance = 20f; }
+public class ZSyncTransform : MonoBehaviour { }
+public class FootStep : MonoBehaviour { }
 public class PlayerController : MonoBehaviour { public Player m_character; public void Awake() { m_character = GetComponent<Player>(); } }
 public class NpcTalk : MonoBehaviour
 {
     public string m_name = "";
     public EffectList m_randomGreetFX = new EffectList();
-    public EffectList m_randomTalkFX = new EffectList();
 }

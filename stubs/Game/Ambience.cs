@@ -7,13 +7,13 @@ using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
 
-public class EnvSetup { public string m_name = ""; public bool m_default, m_isWet, m_alwaysDark; public float m_fogDensity = 0.01f; public EnvSetup Clone() => (EnvSetup)MemberwiseClone(); }
-public class EnvEntry { public string m_environment = ""; public float m_weight = 1f; public EnvSetup m_env; public EnvEntry Clone() => (EnvEntry)MemberwiseClone(); }
+public class EnvSetup { public string m_name = ""; public bool m_default, m_isWet; public float m_fogDensity = 0.01f; }
+public class EnvEntry { public string m_environment = ""; public float m_weight = 1f; public EnvSetup m_env; }
 public class BiomeEnvSetup
 {
     public string m_name = ""; public Heightmap.Biome m_biome;
     public List<EnvEntry> m_environments = new();
-    public string m_musicMorning = "morning", m_musicEvening = "evening", m_musicDay = "", m_musicNight = "";
+    public string m_musicDay = "", m_musicNight = "";
 }
 
 public class EnvMan : MonoBehaviour
@@ -32,13 +32,9 @@ public class EnvMan : MonoBehaviour
     public static double WorldSeconds() => ZNet.instance ? ZNet.instance.GetTimeSeconds() : 0.0;
     public float GetDayFraction() => (float)(WorldSeconds() % m_dayLengthSec / m_dayLengthSec);
     public static bool IsNight() { if (!instance) return false; float f = instance.GetDayFraction(); return f < 0.25f || f > 0.75f; }
-    public static bool IsDay() => !IsNight();
-    public int GetDay() => (int)(WorldSeconds() / m_dayLengthSec);
     [MethodImpl(MethodImplOptions.NoInlining)]
     public BiomeEnvSetup GetBiomeEnvSetup(Heightmap.Biome biome) => m_biomes.FirstOrDefault(b => b.m_biome == biome);
     public EnvSetup GetEnv(string name) => m_environments.FirstOrDefault(e => e.m_name == name);
-    public EnvSetup GetCurrentEnvironment() => m_currentEnv;
-    public void SetForceEnvironment(string env) { m_forceEnv = env ?? ""; m_environmentPeriod = -1; }
     // Picks the weather for the biome under the player each period, and the biome's music now and then.
     public void Update()
     {
@@ -146,7 +142,6 @@ public class Hud : MonoBehaviour
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
     public static MessageHud instance;
     public TMP_Text m_messageCenterText;
     public readonly Dictionary<TMP_Text, string> m_shownTexts = new();
@@ -156,7 +151,6 @@ public class MessageHud : MonoBehaviour
         var g = new GameObject("MessageCenter"); g.transform.SetParent(transform, false);
         m_messageCenterText = g.AddComponent<TextMeshProUGUI>(); m_messageCenterText.text = "";
     }
-    public void ShowMessage(MessageType type, string text) { if (type == MessageType.Center && m_messageCenterText) m_messageCenterText.text = text; else Console.WriteLine("MESSAGE " + text); }
     public void LateUpdate() { if (m_messageCenterText && m_messageCenterText.gameObject.activeInHierarchy) Show(m_shownTexts, m_messageCenterText); }
     // A text on screen is printed once each time it changes to something visible.
     public static void Show(Dictionary<TMP_Text, string> shown, TMP_Text t)
@@ -182,7 +176,6 @@ public class Chat : MonoBehaviour
         m_npcTexts.Add(new NpcText { m_talker = talker, m_topic = topic, m_text = text, m_endTime = Time.time + ttl, m_cullDistance = cullDistance });
         Console.WriteLine(topic + ": " + text);
     }
-    public void ClearNpcText(GameObject talker) => m_npcTexts.RemoveAll(t => t.m_talker == talker);
     public int CurrentNpcTexts() { Prune(); return m_npcTexts.Count; }
     void Prune() => m_npcTexts.RemoveAll(t => !t.m_talker || Time.time >= t.m_endTime);
     public void Update() => Prune();

@@ -51,12 +51,11 @@ public static class ZDOVars
     public static int s_scaleHash = "scale".GetStableHashCode(), s_scaleScalarHash = "scaleScalar".GetStableHashCode();
     public static int s_creator = "creator".GetStableHashCode(), s_TCData = "TCData".GetStableHashCode();
     public static int s_modelIndex = "ModelIndex".GetStableHashCode(), s_aggravated = "aggravated".GetStableHashCode();
-    public static int s_health = "health".GetStableHashCode(), s_tamed = "tamed".GetStableHashCode(), s_level = "level".GetStableHashCode();
 }
 
 public class ZDO
 {
-    public enum ObjectType { Default, Prioritized, Solid, Terrain }
+    public enum ObjectType { Default, Solid }
     public ZDOID m_uid;
     public bool Persistent, Distant;
     public ObjectType Type;
@@ -64,13 +63,12 @@ public class ZDO
     public long m_owner;
     int m_prefab; Vector3 m_position; Quaternion m_rotation = Quaternion.identity; Vector2s m_sector;
     readonly Dictionary<int, float> m_floats = new(); readonly Dictionary<int, Vector3> m_vecs = new();
-    readonly Dictionary<int, Quaternion> m_quats = new(); readonly Dictionary<int, int> m_ints = new();
+    readonly Dictionary<int, int> m_ints = new();
     readonly Dictionary<int, long> m_longs = new(); readonly Dictionary<int, string> m_strings = new();
     readonly Dictionary<int, byte[]> m_bytes = new(); readonly Dictionary<int, ZDOID> m_ids = new();
     public ZDO(ZDOID id, Vector3 pos, int prefab) { m_uid = id; m_position = pos; m_prefab = prefab; m_sector = ZoneSystem.GetZone(pos); }
     static int H(string k) => k.GetStableHashCode();
     public int GetPrefab() => m_prefab;
-    public void SetPrefab(int p) => m_prefab = p;
     public Vector3 GetPosition() => m_position;
     public Vector2s GetSector() => m_sector;
     public void SetPosition(Vector3 p)
@@ -82,14 +80,12 @@ public class ZDO
     public void SetRotation(Quaternion r) => m_rotation = r;
     public long GetOwner() => m_owner;
     public void SetOwner(long o) => m_owner = o;
-    public bool HasOwner() => m_owner != 0;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
     public bool IsValid() => !m_destroyed;
     public float GetFloat(string k, float d = 0f) => GetFloat(H(k), d);
     public float GetFloat(int k, float d = 0f) => m_floats.TryGetValue(k, out var v) ? v : d;
     public Vector3 GetVec3(string k, Vector3 d) => GetVec3(H(k), d);
     public Vector3 GetVec3(int k, Vector3 d) => m_vecs.TryGetValue(k, out var v) ? v : d;
-    public Quaternion GetQuaternion(string k, Quaternion d) => m_quats.TryGetValue(H(k), out var v) ? v : d;
     public int GetInt(string k, int d = 0) => GetInt(H(k), d);
     public int GetInt(int k, int d = 0) => m_ints.TryGetValue(k, out var v) ? v : d;
     public bool GetBool(string k, bool d = false) => GetBool(H(k), d);
@@ -98,24 +94,15 @@ public class ZDO
     public long GetLong(int k, long d = 0) => m_longs.TryGetValue(k, out var v) ? v : d;
     public string GetString(string k, string d = "") => GetString(H(k), d);
     public string GetString(int k, string d = "") => m_strings.TryGetValue(k, out var v) ? v : d;
-    public byte[] GetByteArray(string k, byte[] d = null) => GetByteArray(H(k), d);
     public byte[] GetByteArray(int k, byte[] d = null) => m_bytes.TryGetValue(k, out var v) ? v : d;
     public ZDOID GetZDOID(string k) => m_ids.TryGetValue(H(k), out var v) ? v : ZDOID.None;
     public void Set(string k, float v) => m_floats[H(k)] = v;
-    public void Set(int k, float v) => m_floats[k] = v;
     public void Set(string k, Vector3 v) => m_vecs[H(k)] = v;
-    public void Set(int k, Vector3 v) => m_vecs[k] = v;
-    public void Set(string k, Quaternion v) => m_quats[H(k)] = v;
     public void Set(string k, int v) => m_ints[H(k)] = v;
     public void Set(int k, int v) => m_ints[k] = v;
     public void Set(string k, bool v) => m_ints[H(k)] = v ? 1 : 0;
-    public void Set(int k, bool v) => m_ints[k] = v ? 1 : 0;
     public void Set(string k, long v) => m_longs[H(k)] = v;
-    public void Set(int k, long v) => m_longs[k] = v;
     public void Set(string k, string v) => m_strings[H(k)] = v;
-    public void Set(int k, string v) => m_strings[k] = v;
-    public void Set(string k, byte[] v) => m_bytes[H(k)] = v;
-    public void Set(int k, byte[] v) => m_bytes[k] = v;
     public void Set(string k, ZDOID v) => m_ids[H(k)] = v;
     public override string ToString() => "ZDO " + m_uid;
 }
@@ -171,26 +158,14 @@ public class ZPackage
     public ZPackage() { m_writer = new BinaryWriter(m_stream); m_reader = new BinaryReader(m_stream); }
     public ZPackage(byte[] data) : this() { m_stream.Write(data, 0, data.Length); m_stream.Position = 0; }
     public byte[] GetArray() => m_stream.ToArray();
-    public int Size() => (int)m_stream.Length;
-    public void SetPos(int p) => m_stream.Position = p;
     public void Write(int v) => m_writer.Write(v);
     public void Write(long v) => m_writer.Write(v);
     public void Write(float v) => m_writer.Write(v);
-    public void Write(bool v) => m_writer.Write(v);
-    public void Write(string v) => m_writer.Write(v ?? "");
     public void Write(Vector3 v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); }
-    public void Write(Quaternion v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); m_writer.Write(v.w); }
-    public void Write(ZDOID v) { m_writer.Write(v.UserID); m_writer.Write(v.ID); }
-    public void Write(byte[] v) { m_writer.Write(v.Length); m_writer.Write(v); }
     public int ReadInt() => m_reader.ReadInt32();
     public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
-    public bool ReadBool() => m_reader.ReadBoolean();
-    public string ReadString() => m_reader.ReadString();
     public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
-    public Quaternion ReadQuaternion() => new Quaternion(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
-    public ZDOID ReadZDOID() => new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());
-    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
 }
 
 // Calls a registered handler in this process: the first handler argument is the sender's peer id.
@@ -214,12 +189,8 @@ public class ZRoutedRpc
     public static ZRoutedRpc instance;
     public readonly Dictionary<int, Delegate> m_functions = new();
     public ZRoutedRpc() { instance = this; }
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
     public long GetServerPeerID() => ZDOMan.GetSessionID();
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(GetServerPeerID(), methodName, parameters);
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
         if (targetPeerID != Everybody && targetPeerID != ZDOMan.GetSessionID()) return;
@@ -237,10 +208,8 @@ public class ZNet : MonoBehaviour
     public string GetWorldName() => m_worldName;
     public long GetWorldUID() => m_worldUID;
     public bool IsServer() => true;
-    public bool IsDedicated() => false;
     public DateTime GetTime() => new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
     public double GetTimeSeconds() => m_netTime;
-    public long GetUID() => ZDOMan.GetSessionID();
 }
 
 public class ZNetView : MonoBehaviour
@@ -272,15 +241,11 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() { Bind(); return m_boundId == GetInstanceID() ? m_zdo : null; }
     public bool IsValid() => GetZDO() != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
-    public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
-    public void ResetZDO() { m_zdo = null; }
     public void SetZDO(ZDO zdo) { m_boundId = GetInstanceID(); m_zdo = zdo; }
     public void Register(string name, Action<long> f) => Functions[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<long, T> f) => Functions[name.GetStableHashCode()] = f;
     public void Register<T, U>(string name, Action<long, T, U> f) => Functions[name.GetStableHashCode()] = f;
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Functions[name.GetStableHashCode()] = f;
-    public void Unregister(string name) => Functions.Remove(name.GetStableHashCode());
     public void InvokeRPC(string method, params object[] args) { if (IsValid()) InvokeRPC(m_zdo.GetOwner() == 0 ? ZDOMan.GetSessionID() : m_zdo.GetOwner(), method, args); }
     public void InvokeRPC(long target, string method, params object[] args)
     {

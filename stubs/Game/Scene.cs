@@ -59,7 +59,6 @@ public class ZNetScene : MonoBehaviour
         if (nview && nview.GetZDO() != zdo) { nview.SetZDO(zdo); m_instances[zdo] = nview; }
         return go;
     }
-    public bool IsAreaReady(Vector3 point) => true;
     // The host's world tick: owned instances write their pose to their ZDO; instances appear near the player and go beyond.
     public void UpdateInstances(Vector3 center)
     {

@@ -18,9 +18,8 @@ public class SpawnSystem : MonoBehaviour
         public int m_maxSpawned = 1, m_groupSizeMin = 1, m_groupSizeMax = 1, m_minLevel = 1, m_maxLevel = 1;
         public float m_spawnInterval = 60f, m_spawnChance = 100f, m_spawnDistance = 10f, m_spawnRadiusMin, m_spawnRadiusMax;
         public float m_groupRadius = 3f, m_minAltitude = -1000f, m_maxAltitude = 1000f, m_minTilt, m_maxTilt = 35f, m_groundOffset = 0.5f;
-        public string m_requiredGlobalKey = "", m_requiredEnvironments = "";
+        public string m_requiredGlobalKey = "";
         public bool m_spawnAtDay = true, m_spawnAtNight = true, m_canSpawnCloseToPlayer, m_insidePlayerBase, m_inForest = true, m_outsideForest = true, m_huntPlayer;
-        public SpawnData Clone() => (SpawnData)MemberwiseClone();
     }
     public static readonly List<SpawnSystem> m_instances = new();
     public List<SpawnSystemList> m_spawnLists = new();
@@ -113,7 +112,7 @@ public class CreatureSpawner : MonoBehaviour
 
 public class SpawnArea : MonoBehaviour
 {
-    public class SpawnData { public GameObject m_prefab; public float m_weight = 1f; public int m_minLevel = 1, m_maxLevel = 1; }
+    public class SpawnData { public GameObject m_prefab; public float m_weight = 1f; }
     public List<SpawnData> m_prefabs = new();
     public float m_spawnRadius = 3f, m_triggerDistance = 30f, m_nearRadius = 20f, m_spawnIntervalSec = 30f, m_timer;
     public int m_maxNear = 2;

@@ -15,7 +15,6 @@ public class Terminal : MonoBehaviour
         public ConsoleEventArgs(string line, Terminal context) { FullLine = line; Context = context; Args = line.Split(' ', StringSplitOptions.RemoveEmptyEntries); }
         public int Length => Args.Length;
         public string this[int i] => Args[i];
-        public string ArgsAll => Args.Length > 1 ? FullLine.Substring(FullLine.IndexOf(' ') + 1).Trim() : "";
         public bool TryParameterInt(int i, out int v) { v = 0; return i < Args.Length && int.TryParse(Args[i], NumberStyles.Integer, CultureInfo.InvariantCulture, out v); }
         public bool TryParameterFloat(int i, out float v) { v = 0; return i < Args.Length && float.TryParse(Args[i], NumberStyles.Float, CultureInfo.InvariantCulture, out v); }
     }

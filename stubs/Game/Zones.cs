@@ -61,8 +61,8 @@ public class WorldGenerator
 
 public class Heightmap : MonoBehaviour
 {
-    [Flags] public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
-    [Flags] public enum BiomeArea { Edge = 1, Median = 2, Everything = 3 }
+    [Flags] public enum Biome { Meadows = 1, Swamp = 2, BlackForest = 8, Ocean = 256 }
+    public enum BiomeArea { Everything = 3 }
     public class BuildData { public List<float> m_baseHeights = new(); public float[] m_offsets; }
     public static readonly List<Heightmap> s_heightmaps = new();
     public int m_width = 64; public float m_scale = 1f;
@@ -89,7 +89,6 @@ public class Heightmap : MonoBehaviour
     }
     // Terrain edits store an offset from the base height per vertex (index = z * (m_width + 1) + x).
     public void SetHeightOffset(int index, float offset) => m_buildData.m_offsets[index] = offset;
-    public float GetHeightOffset(int index) => m_buildData.m_offsets[index];
     public bool IsPointInside(Vector3 p)
     {
         var l = p - transform.position; float h = m_width * m_scale * 0.5f;
@@ -103,7 +102,6 @@ public class Heightmap : MonoBehaviour
         float a = Mathf.Lerp(GetHeight(x, z), GetHeight(x + 1, z), tx), b = Mathf.Lerp(GetHeight(x, z + 1), GetHeight(x + 1, z + 1), tx);
         return Mathf.Lerp(a, b, tz);
     }
-    public Biome GetBiome(Vector3 p) => WorldGenerator.instance.GetBiome(p);
     public static Heightmap FindHeightmap(Vector3 p)
     {
         foreach (var h in s_heightmaps) if (h && h.IsPointInside(p)) return h;
@@ -113,23 +111,21 @@ public class Heightmap : MonoBehaviour
 
 public class ZoneSystem : MonoBehaviour
 {
-    public enum SpawnMode { Full, Client, Ghost }
+    public enum SpawnMode { Full, Client }
     public class ZoneLocation
     {
         public bool m_enable = true; public string m_name = "", m_prefabName = "", m_group = "";
         public SoftReferenceableAssets.SoftReference<GameObject> m_prefab;
-        public Heightmap.Biome m_biome = Heightmap.Biome.Swamp; public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything;
-        public int m_quantity = 1, m_hash; public bool m_prioritized, m_unique, m_clearArea = true, m_randomRotation = true;
+        public Heightmap.Biome m_biome = Heightmap.Biome.Swamp;
+        public int m_quantity = 1, m_hash; public bool m_prioritized, m_clearArea = true, m_randomRotation = true;
         public float m_exteriorRadius = 10f, m_interiorRadius, m_minDistanceFromSimilar = 128f, m_minAltitude = -1000f, m_maxAltitude = 1000f;
-        public ZoneLocation Clone() => (ZoneLocation)MemberwiseClone();
     }
     public struct LocationInstance { public ZoneLocation m_location; public Vector3 m_position; public bool m_placed; }
     public class ZoneVegetation
     {
         public string m_name = ""; public bool m_enable = true; public GameObject m_prefab;
-        public Heightmap.Biome m_biome; public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything;
+        public Heightmap.Biome m_biome;
         public float m_min, m_max = 1f, m_minAltitude = -1000f, m_maxAltitude = 1000f;
-        public ZoneVegetation Clone() => (ZoneVegetation)MemberwiseClone();
     }
     public class ClearArea { public Vector3 m_center; public float m_radius; public ClearArea(Vector3 center, float radius) { m_center = center; m_radius = radius; } }
 
@@ -151,7 +147,6 @@ public class ZoneSystem : MonoBehaviour
     public void Awake() { instance = this; WorldContent.SetupZoneSystem(this); if (GameHost.PlanLocationsBeforeMods) GenerateLocations(); }
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
     public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
-    public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLowerInvariant());
     public List<string> GetGlobalKeys() => m_globalKeys.OrderBy(k => k).ToList();
     public static Vector2s GetZone(Vector3 p) => new Vector2s(Mathf.FloorToInt((p.x + c_ZoneSize / 2) / c_ZoneSize), Mathf.FloorToInt((p.z + c_ZoneSize / 2) / c_ZoneSize));
     public static Vector3 GetZonePos(Vector2s id) => new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
@@ -310,9 +305,8 @@ public class ClutterSystem : MonoBehaviour
 {
     public class Clutter
     {
-        public string m_name = ""; public bool m_enabled = true; public GameObject m_prefab;
+        public string m_name = ""; public GameObject m_prefab;
         public Heightmap.Biome m_biome; public int m_amount = 10;
-        public Clutter Clone() => (Clutter)MemberwiseClone();
     }
     public static ClutterSystem instance;
     public List<Clutter> m_clutter = new();
@@ -326,5 +320,4 @@ public class ClutterSystem : MonoBehaviour
         if (!m_forceRebuild && biome == m_builtFor) return;
         m_forceRebuild = false; m_builtFor = biome; m_rebuilds++;
     }
-    public int ActiveClutter(Heightmap.Biome biome) => m_clutter.Count(c => c.m_enabled && c.m_prefab && (c.m_biome & biome) != 0);
 }

@@ -19,7 +19,6 @@ public static class Engine
     const BindingFlags Declared = BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
     public static void MarkAsset(GameObject root) { if (!root) return; foreach (var g in root.Tree(true)) g.m_asset = true; Sync(root); }
-    public static IReadOnlyList<GameObject> Objects => s_objects;
 
     public static void Frame(float dt)
     {
@@ -236,7 +235,6 @@ public static class Time
     public static int frameCount;
     public static double timeAsDouble, realtimeSinceStartupAsDouble;
     internal static double s_fixed;
-    public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
     internal static void Advance(float dt)
     {
         frameCount++;
@@ -247,15 +245,7 @@ public static class Time
 
 public static class Debug
 {
-    public static void Log(object message) => Console.WriteLine(message);
-    public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-    public static void LogError(object message) => Console.WriteLine("Error: " + message);
     public static void LogException(Exception exception) => Console.WriteLine("Exception: " + exception);
-}
-
-public static class Application
-{
-    public static bool isBatchMode => !Engine.Graphics;
 }
 
 public static class SystemInfo

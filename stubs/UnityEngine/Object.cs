@@ -52,7 +52,6 @@ public sealed class GameObject : Object
     internal bool m_active = true, m_asset, m_keep;
     public int layer { get; set; }
     public string tag { get; set; } = "Untagged";
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name)
     {
         m_name = name ?? "";
@@ -61,13 +60,11 @@ public sealed class GameObject : Object
     }
     public GameObject(string name, params Type[] components) : this(name) { foreach (var t in components) AddComponent(t); }
     public Transform transform => m_transform;
-    public GameObject gameObject => this;
     public bool activeSelf => m_active;
     public bool activeInHierarchy => !m_destroyed && TreeActive && !IsAsset;
     internal bool TreeActive { get { for (var t = m_transform; t != null; t = t.m_parent) if (!t.m_go.m_active) return false; return true; } }
     internal bool IsAsset { get { for (var t = m_transform; t != null; t = t.m_parent) if (t.m_go.m_asset) return true; return false; } }
     public SceneManagement.Scene scene => new SceneManagement.Scene(IsAsset || m_destroyed ? 0 : 1);
-    public bool CompareTag(string t) => tag == t;
     public void SetActive(bool value) { if (m_active == value) return; m_active = value; Engine.Sync(this); }
     internal void Attach(Component c) { c.m_go = this; m_components.Add(c); if (c is Collider col) Engine.s_colliders.Add(col); }
 
@@ -90,13 +87,11 @@ public sealed class GameObject : Object
         m_components[m_components.IndexOf(old)] = t; m_transform = t; old.m_destroyed = true;
     }
 
-    public Component GetComponent(Type type) { foreach (var c in m_components) if (type.IsInstanceOfType(c)) return c; return null; }
     public T GetComponent<T>() { foreach (var c in m_components) if (c is T t) return t; return default; }
     public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
     public T[] GetComponents<T>() => m_components.OfType<T>().ToArray();
     public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
     public T GetComponentInChildren<T>(bool includeInactive) => Tree(includeInactive).SelectMany(g => g.m_components).OfType<T>().FirstOrDefault();
-    public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
     public T[] GetComponentsInChildren<T>(bool includeInactive) => Tree(includeInactive).SelectMany(g => g.m_components).OfType<T>().ToArray();
     public T GetComponentInParent<T>() { for (var t = m_transform; t != null; t = t.m_parent) { var c = t.m_go.GetComponent<T>(); if (c != null) return c; } return default; }
     // The object itself is always searched; below it, inactive objects are skipped unless asked for.
@@ -117,14 +112,10 @@ public class Component : Object
     public GameObject gameObject => m_go;
     public Transform transform => m_go?.m_transform;
     public override string name { get => m_go ? m_go.name : m_name; set { if (m_go) m_go.name = value; } }
-    public string tag { get => m_go.tag; set => m_go.tag = value; }
-    public bool CompareTag(string t) => m_go.tag == t;
-    public Component GetComponent(Type type) => m_go.GetComponent(type);
     public T GetComponent<T>() => m_go.GetComponent<T>();
     public bool TryGetComponent<T>(out T component) => m_go.TryGetComponent(out component);
     public T[] GetComponents<T>() => m_go.GetComponents<T>();
     public T GetComponentInChildren<T>() => m_go.GetComponentInChildren<T>(false);
-    public T GetComponentInChildren<T>(bool includeInactive) => m_go.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>() => m_go.GetComponentsInChildren<T>(false);
     public T[] GetComponentsInChildren<T>(bool includeInactive) => m_go.GetComponentsInChildren<T>(includeInactive);
     public T GetComponentInParent<T>() => m_go.GetComponentInParent<T>();
@@ -137,7 +128,4 @@ public class Behaviour : Component
     public bool isActiveAndEnabled => m_enabledSelf && m_go && m_go.activeInHierarchy;
 }
 
-public class MonoBehaviour : Behaviour
-{
-    public static void print(object message) => Debug.Log(message);
-}
+public class MonoBehaviour : Behaviour { }

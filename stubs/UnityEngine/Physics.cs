@@ -13,28 +13,21 @@ public struct RaycastHit
     public Vector3 point, normal;
     public float distance;
     public Collider collider;
-    public Transform transform => collider ? collider.transform : null;
 }
 
 public struct LayerMask
 {
     public int value;
-    public static implicit operator int(LayerMask m) => m.value;
-    public static implicit operator LayerMask(int v) => new LayerMask { value = v };
-    static readonly string[] s_names = "Default,TransparentFX,Ignore Raycast,,water,UI,,,effect,character,piece,terrain,item,ghost,character_trigger,static_solid,piece_nonsolid,character_ghost,hitbox,character_noenv,vehicle,,Default_small,smoke,character_net,weapon,blocker,pathblocker,viewblock,WaterVolume,,".Split(',');
+    static readonly string[] s_names = "Default,,,,,,,,,character,piece,terrain,item,,,static_solid,,,,,,,,,,,,,viewblock,,,".Split(',');
     public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(s_names, layerName);
-    public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] : "";
     public static int GetMask(params string[] layerNames) { int m = 0; foreach (var n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; } return m; }
 }
-
-public class Rigidbody : Component { }
 
 public class Collider : Component
 {
     internal bool m_colliderEnabled = true;
     public bool enabled { get => m_colliderEnabled; set => m_colliderEnabled = value; }
     public bool isTrigger { get; set; }
-    public Rigidbody attachedRigidbody => null;
     public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
     public virtual Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
     internal float Scaled(float r) { var s = transform.lossyScale; return r * Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z))); }
@@ -90,7 +83,7 @@ public class MeshCollider : Collider
 
 public static class Physics
 {
-    public const int DefaultRaycastLayers = -5, AllLayers = -1, D = DefaultRaycastLayers;
+    public const int DefaultRaycastLayers = -5, D = DefaultRaycastLayers;
     public static Func<Vector3, float> TerrainHeight;
     public static Collider TerrainCollider;
     public static bool queriesHitTriggers = false;
@@ -104,7 +97,6 @@ public static class Physics
         hitInfo = all.Length > 0 ? all.OrderBy(h => h.distance).First() : default;
         return all.Length > 0;
     }
-    public static bool Raycast(Ray ray, out RaycastHit hitInfo, float max = Inf, int mask = D, Q q = Q.UseGlobal) => Raycast(ray.origin, ray.direction, out hitInfo, max, mask, q);
     public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float max = Inf, int mask = D, Q q = Q.UseGlobal)
     {
         var hits = new List<RaycastHit>(); var dir = direction.normalized;
@@ -115,9 +107,7 @@ public static class Physics
     }
     public static bool Linecast(Vector3 start, Vector3 end, int mask = D, Q q = Q.UseGlobal) => Linecast(start, end, out _, mask, q);
     public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int mask = D, Q q = Q.UseGlobal) => Raycast(start, end - start, out hitInfo, (end - start).magnitude, mask, q);
-    public static bool CheckSphere(Vector3 p, float radius, int mask = D, Q q = Q.UseGlobal) => Overlap(p, p, radius, mask, q, true).Count > 0;
     public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int mask = D, Q q = Q.UseGlobal) => Overlap(start, end, radius, mask, q, true).Count > 0;
-    public static Collider[] OverlapSphere(Vector3 p, float radius, int mask = AllLayers, Q q = Q.UseGlobal) => Overlap(p, p, radius, mask, q, false).ToArray();
 
     internal static Vector3 OnSegment(Vector3 a, Vector3 b, Vector3 p) { var ab = b - a; float l = ab.sqrMagnitude; return l < 1e-12f ? a : a + ab * Mathf.Clamp01(Vector3.Dot(p - a, ab) / l); }
 

@@ -53,48 +53,20 @@ public class Renderer : Component
     public Vector3 boundsSize = Vector3.one;
     public Material[] sharedMaterials { get; set; } = new Material[0];
     public Material sharedMaterial { get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null; set => sharedMaterials = new[] { value }; }
-    // The first access gives the renderer its own copies of its materials.
-    public Material[] materials
-    {
-        get { var m = sharedMaterials; for (int i = 0; i < m.Length; i++) if (m[i] && !m[i].name.EndsWith(" (Instance)")) m[i] = new Material(m[i]) { name = m[i].name + " (Instance)" }; return (Material[])m.Clone(); }
-        set => sharedMaterials = value;
-    }
-    public Material material { get { var m = materials; return m.Length > 0 ? m[0] : null; } set => sharedMaterial = value; }
     public Bounds bounds { get { var s = Vector3.Scale(transform.lossyScale, boundsSize); return new Bounds(transform.position, new Vector3(Mathf.Abs(s.x), Mathf.Abs(s.y), Mathf.Abs(s.z))); } }
 }
 public class MeshRenderer : Renderer { }
-public class SkinnedMeshRenderer : Renderer
-{
-    public Transform[] bones { get; set; } = new Transform[0];
-    public Mesh sharedMesh { get; set; }
-}
-public class MeshFilter : Component { public Mesh sharedMesh { get; set; } }
-public class Light : Behaviour { public Color color { get; set; } = Color.white; public float intensity { get; set; } = 1f; }
-public class ParticleSystem : Component
-{
-    public bool isPlaying { get; set; }
-    public void Play() => isPlaying = true;
-    public void Stop() => isPlaying = false;
-}
+public class SkinnedMeshRenderer : Renderer { public Transform[] bones { get; set; } = new Transform[0]; }
+public class MeshFilter : Component { }
 
 public class AudioClip : Object
 {
     public int samples, channels, frequency;
-    public float length => frequency > 0 ? samples / (float)frequency : 0f;
     public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => new AudioClip { m_name = name, samples = lengthSamples, channels = channels, frequency = frequency };
 }
-public class AudioSource : Behaviour
-{
-    public AudioClip clip { get; set; }
-    public float volume { get; set; } = 1f;
-    public bool loop { get; set; }
-    internal float m_since = float.NaN;
-    public bool isPlaying => !float.IsNaN(m_since) && (loop || !clip || Time.time - m_since < clip.length);
-    public void Play() => m_since = Time.time;
-    public void Stop() => m_since = float.NaN;
-}
+public class AudioSource : Behaviour { public void Stop() { } }
 
-public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+public enum AnimatorControllerParameterType { Trigger = 9 }
 public class AnimatorControllerParameter { public string name = ""; public AnimatorControllerParameterType type; }
 public struct AnimatorStateInfo
 {
@@ -111,12 +83,6 @@ public class Animator : Behaviour
     internal Dictionary<int, (string state, float at)> m_states = new();
     public void SetTrigger(string name) => m_values[name] = true;
     public void ResetTrigger(string name) => m_values[name] = false;
-    public void SetBool(string name, bool value) => m_values[name] = value;
-    public bool GetBool(string name) => m_values.TryGetValue(name, out var v) && v is bool b && b;
-    public void SetFloat(string name, float value) => m_values[name] = value;
-    public float GetFloat(string name) => m_values.TryGetValue(name, out var v) && v is float f ? f : 0f;
-    public void SetInteger(string name, int value) => m_values[name] = value;
-    public int GetInteger(string name) => m_values.TryGetValue(name, out var v) && v is int i ? i : 0;
     public void Play(string stateName, int layer = -1, float normalizedTime = 0f) => m_states[Math.Max(layer, 0)] = (stateName, Time.time - (float.IsInfinity(normalizedTime) ? 0f : normalizedTime));
     public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => m_states.TryGetValue(layerIndex, out var s) ? new AnimatorStateInfo { m_state = s.state, normalizedTime = (Time.time - s.at) * speed } : default;
     public int GetLayerIndex(string layerName) => layers.IndexOf(layerName);
@@ -131,5 +97,4 @@ public class CanvasRenderer : Component
 {
     internal float m_alpha = 1f;
     public void SetAlpha(float alpha) => m_alpha = alpha;
-    public float GetAlpha() => m_alpha;
 }

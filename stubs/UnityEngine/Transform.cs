@@ -1,4 +1,4 @@
-// Stand-in for the game engine's transform hierarchy (Transform, RectTransform).
+// Stand-in for the game engine's transform hierarchy (Transform).
 using System.Collections;
 using System.Collections.Generic;
 
@@ -19,8 +19,6 @@ public class Transform : Component, IEnumerable
     public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
     public Vector3 lossyScale => m_parent != null ? Vector3.Scale(m_parent.lossyScale, m_ls) : m_ls;
     public Vector3 forward => rotation * Vector3.forward;
-    public Vector3 right => rotation * Vector3.right;
-    public Vector3 up => rotation * Vector3.up;
     public Transform parent { get => m_parent; set => SetParent(value); }
     public Transform root { get { var t = this; while (t.m_parent != null) t = t.m_parent; return t; } }
     public int childCount => m_children.Count;
@@ -43,26 +41,4 @@ public class Transform : Component, IEnumerable
     public Vector3 TransformPoint(Vector3 p) { var v = m_lr * Vector3.Scale(m_ls, p) + m_lp; return m_parent != null ? m_parent.TransformPoint(v) : v; }
     public Vector3 InverseTransformPoint(Vector3 p) { var v = m_parent != null ? m_parent.InverseTransformPoint(p) : p; return Engine.Div(Quaternion.Inverse(m_lr) * (v - m_lp), m_ls); }
     public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.m_parent) if (ReferenceEquals(t, p)) return true; return false; }
-    public void LookAt(Vector3 worldPosition) { var d = worldPosition - position; if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d); }
-    public Transform Find(string n)
-    {
-        var t = this;
-        foreach (var part in n.Split('/'))
-        {
-            Transform next = null;
-            foreach (var c in t.m_children) if (c.m_go.m_name == part) { next = c; break; }
-            if (next == null) return null;
-            t = next;
-        }
-        return t;
-    }
-}
-
-public class RectTransform : Transform
-{
-    public Vector2 anchoredPosition { get; set; }
-    public Vector2 sizeDelta { get; set; }
-    public Vector2 anchorMin { get; set; }
-    public Vector2 anchorMax { get; set; }
-    public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
 }

@@ -11,7 +11,6 @@ namespace PrimeSwampTrees {
     public class PreparedSet {
         readonly HashSet<int> ids = new();
         public bool Add(GameObject prefab) => ids.Add(prefab.GetInstanceID());
-        public int Count => ids.Count;
         public void Clear() => ids.Clear();
     }
 
