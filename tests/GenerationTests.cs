@@ -39,7 +39,7 @@ public class GenerationTests
         // The tower keeps a clearing of 6 m instead of its exterior radius of 14 m.
         Assert.Contains("BLUEPRINT_END PrimeSwampTower1 factoryVerified=True minimum=13", output);
         var tower = new Vector3(-719.34f, 0f, 201.67f);
-        var trees = Positions(output.Substring(output.IndexOf("> find SwampTree1")), "FOUND (SwampTree1) ").Select(t => Vector3.Distance(t.At, tower)).ToList();
+        var trees = Positions(HostRun.Between(output, "> find SwampTree1"), "FOUND (SwampTree1) ").Select(t => Vector3.Distance(t.At, tower)).ToList();
         Assert.Contains(trees, d => d < 14f);
         Assert.DoesNotContain(trees, d => d < 6f);
     }
@@ -50,7 +50,7 @@ public class GenerationTests
         var output = new HostRun().RunWorld("R7", new[] { "wait 5", "prime_revival_ambient", "goto 212 145", "goto 2 2" }.Concat(HostRun.KillBonemass)
             .Concat(new[] { "wait 30", "prime_revival_ambient", "goto 444 -13" }).ToArray());
         var before = output.Substring(0, output.IndexOf("RESTORATION_COMMITTED"));
-        var after = output.Substring(output.IndexOf("RESTORATION_COMMITTED"));
+        var after = HostRun.Between(output, "RESTORATION_COMMITTED");
         Assert.Contains("SPAWN_TABLE_PREPARED lists=1 configured=5", before);
         Assert.Contains("NEW_ZONE_BEGIN zone=(3, 2) restored=False", before);
         Assert.Contains("NEW_ZONE_LOCATION zone=(3, 2) PrimeSwampHut4 -> SwampHut1", before);
@@ -72,7 +72,7 @@ public class GenerationTests
         var output = new HostRun().RunWorld("R7", "prime_revival_audit");
         Assert.Contains("ALLOC_BEGIN name=PrimeSwampHut1 quantity=3", output);
         Assert.Matches(@"ALLOC_END name=PrimeSwampHut4 slices=\d+ .* spacingQueries=[1-9]\d* identityTests=\d+ distanceTests=[1-9]\d* error=none", output);
-        var planned = Positions(output.Substring(output.IndexOf("> prime_revival_audit")), @"(PrimeSwamp\w+) placed=False position=").ToList();
+        var planned = Positions(HostRun.Between(output, "> prime_revival_audit"), @"(PrimeSwamp\w+) placed=False position=").ToList();
         Assert.True(planned.Count(p => p.Name == "PrimeSwampHut4") >= 2);
         foreach (var a in planned)
             foreach (var b in planned.Where(b => b != a && (b.Name == a.Name || b.Name.StartsWith("PrimeSwampHut") && a.Name.StartsWith("PrimeSwampHut"))))

@@ -25,7 +25,7 @@ public class RestorationTests
             "goto 160 0", "spawn Draugr", "wait 15", "listkeys" }).Concat(HostRun.KillBonemass).Concat(new[] { "wait 10" }).ToArray());
         Assert.Contains("HOSTILE_CLEANUP beforeFade=True nativeDeathCompleted=True areas=1 radius=100 removed=3 ", output);
         Assert.Contains("RESTORATION_COMMITTED prime_swamp_restored boss=", output);
-        Assert.Contains("found 0", output.Substring(output.IndexOf("> find Draugr")));
+        Assert.Contains("found 0", HostRun.Between(output, "> find Draugr"));
         var cinematic = HostRun.Between(output, "> wait 4", "CINEMATIC_RELEASED frame=");
         var order = new[] { "LOADING_SCREEN alpha=0.5", "LOADING_SCREEN alpha=1.0", "MESSAGE An ancient corruption begins to fade…",
             "MESSAGE Slowly, life returns to the wetlands…", "MUSIC morning", "LOADING_SCREEN alpha=0.0" }.Select(line => cinematic.IndexOf(line)).ToArray();
@@ -33,7 +33,7 @@ public class RestorationTests
         Assert.Equal(order.OrderBy(i => i), order);
         Assert.Contains("ANIM Draugr", cinematic);
         Assert.DoesNotContain("DAMAGE Player", cinematic);
-        Assert.Contains("DAMAGE Player", output.Substring(output.IndexOf("CINEMATIC_RELEASED")));
+        Assert.Contains("DAMAGE Player", HostRun.Between(output, "CINEMATIC_RELEASED"));
         Assert.Contains("Global keys (2): defeated_bonemass, prime_swamp_restored", output);
         Assert.Equal(1, HostRun.Count(output, "RESTORATION_COMMITTED"));
         Assert.Equal(1, HostRun.Count(output, "HOSTILE_CLEANUP"));
@@ -71,14 +71,14 @@ public class RestorationTests
     {
         var output = new HostRun().Run(HostRun.KillBonemass.Concat(new[] { "wait 20", "help", "prime_revival_ambient", "prime_revival_status", "prime_revival_zone", "prime_revival_preflight", "prime_revival_audit" }).ToArray());
         Assert.Contains("prime_revival_status - Read visual/future-generation state; migration permanently absent.", output);
-        var ambient = output.Substring(output.IndexOf("> prime_revival_ambient"));
+        var ambient = HostRun.Between(output, "> prime_revival_ambient");
         Assert.Contains("Seagal registered=True", ambient);
         Assert.Contains("Seagal/SwampBirds cap=3 key=prime_swamp_restored", ambient);
         Assert.Contains("Revival 0.1.14 visualReady=True contentReady=True migration=REMOVED", output);
         Assert.Contains("zone=(0, 0) nativeGenerated=True", output);
         Assert.Contains("PrimeSwampBogWitch1 mandatory leaves=", output);
         Assert.Contains("PREFLIGHT PASS blueprints=15", output);
-        var audit = output.Substring(output.IndexOf("> prime_revival_audit"));
+        var audit = HostRun.Between(output, "> prime_revival_audit");
         Assert.Equal(8, Regex.Matches(audit, @"\w+ placed=(True|False) position=\(.+\) zoneGenerated=(True|False)").Count);
         Assert.Contains("No new Prime blueprint observed this session", audit);
     }

@@ -29,7 +29,7 @@ public class RevivalTests
     {
         var output = HostRun.OldWorld().RunWorld("R5", "spawn Bonemass", "hit Bonemass 100000", "goto 463 63", "spawn piece_workbench", "wait 30", "prime_revival_audit");
         Assert.Contains("NEW_ZONE_LOCATION_SKIPPED protected persistent content zone=(7, 1)", output);
-        Assert.DoesNotContain("SwampHut5", output.Substring(output.IndexOf("> prime_revival_audit")));
+        Assert.DoesNotContain("SwampHut5", HostRun.Between(output, "> prime_revival_audit"));
     }
 
     [Fact]

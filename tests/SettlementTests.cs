@@ -20,7 +20,7 @@ public class SettlementTests
         Assert.Equal(2, HostRun.Count(HostRun.Between(output, "> find Prime", "> hit"), "FOUND PrimeFarmer"));
         Assert.Contains("DEATH", output);
         Assert.Contains("SETTLEMENT_RESIDENT replaced PrimeSwampHut8|0|0 slot=2 PrimeCommoner", output);
-        Assert.Contains("FOUND PrimeCommoner", output.Substring(output.IndexOf("> find PrimeCommoner")));
+        Assert.Contains("FOUND PrimeCommoner", HostRun.Between(output, "> find PrimeCommoner"));
     }
 
     [Theory]
