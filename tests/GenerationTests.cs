@@ -27,13 +27,15 @@ public class GenerationTests
     [Fact]
     public void RestoredSwampWaitsThenGeneratesPrimeLocationsWithWaterAndResidents()
     {
-        var output = HostRun.OldWorld().RunWorld("R5", HostRun.KillBonemass.Concat(new[] { "goto 213 -892", "wait 30", "find Prime", "goto -719 202", "find SwampTree1" }).ToArray());
+        var output = HostRun.OldWorld().RunWorld("R5", HostRun.KillBonemass.Concat(new[] { "goto 213 -892", "wait 30", "goto 213.13 -892.16", "find Prime", "goto -719 202", "find SwampTree1" }).ToArray());
         var waiting = HostRun.Between(output, "> goto 213 -892", "ACTIVATION_COMPLETE ready=True");
         Assert.DoesNotContain("NEW_ZONE_BEGIN", waiting);
         Assert.Contains("NEW_ZONE_BEGIN zone=(3, -14) restored=True", output);
         Assert.Contains("NEW_ZONE_LOCATION zone=(3, -14) SwampWell1 -> PrimeSwampWell1", output);
         Assert.Contains("BLUEPRINT_END PrimeSwampWell1 factoryVerified=True", output);
         Assert.Matches(@"WELL_WATER initial-generation center=\(213\.\d\d, [\d.]+, -892\.\d\d\) outerRadius=1\.5 coreRadius=1 target=29\.65 vertices=[1-9]", output);
+        // The pit is dug around the well's centre, so the ground there lies at the water target.
+        Assert.Matches(@"POS \(213\.13, 29\.6\d, -892\.16\)", output);
         Assert.Contains("SETTLEMENT_INITIALIZED PrimeSwampWell1|3|-14", output);
         Assert.Contains("FOUND PrimeSwimmer", HostRun.Between(output, "> find Prime", "> goto -719"));
         // The tower keeps a clearing of 6 m instead of its exterior radius of 14 m.

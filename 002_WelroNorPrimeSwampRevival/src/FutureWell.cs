@@ -80,8 +80,8 @@ namespace WelroNor.PrimeSwampRevival {
                     Vector3 origin = hm.transform.position;
                     for (int z = cz - reach; z <= cz + reach; ++z) {
                         for (int x = cx - reach; x <= cx + reach; ++x) {
-                            Vector3 world = origin + new Vector3((x - hm.m_width / 2 + 0.5f) * hm.m_scale, 0f,
-                                (z - hm.m_width / 2 + 0.5f) * hm.m_scale);
+                            Vector3 world = origin + new Vector3((x - hm.m_width / 2) * hm.m_scale, 0f,
+                                (z - hm.m_width / 2) * hm.m_scale);
                             float dx = world.x - center.x, dz = world.z - center.z;
                             float weight = LocationTerrainPolicy.Weight(Mathf.Sqrt(dx * dx + dz * dz));
                             if (weight <= 0f) continue;

@@ -461,14 +461,14 @@ internal static class Cinematic
             text.gameObject.SetActive(true);
             text.canvasRenderer.SetAlpha(1f);
             text.raycastTarget = false;
-            // Music may play once for each sequence start, including a restart while the cinematic
-            // is still active.
-            if (musicSequence != PrimeSwampRevivalPlugin.sequenceStart)
-            {
-                musicSequence = PrimeSwampRevivalPlugin.sequenceStart;
-                musicPlayed = false;
-            }
             active = true;
+        }
+        // Music may play once for each sequence start, including a restart while the cinematic
+        // is still active.
+        if (musicSequence != PrimeSwampRevivalPlugin.sequenceStart)
+        {
+            musicSequence = PrimeSwampRevivalPlugin.sequenceStart;
+            musicPlayed = false;
         }
         screen.gameObject.SetActive(true);
         screen.alpha = Mathf.SmoothStep(0f, 1f, RevivalPolicy.Black(elapsed));

@@ -69,18 +69,19 @@ public class Heightmap : MonoBehaviour
     public BuildData m_buildData;
     public void Awake() { s_heightmaps.Add(this); Generate(); }
     public void OnDestroy() => s_heightmaps.Remove(this);
+    // Vertex x (0 to m_width) lies (x - m_width / 2) * m_scale from the centre, so the outer vertices sit on the zone's edges.
     public void Generate()
     {
         var o = transform.position; int n = m_width + 1;
         m_buildData = new BuildData { m_offsets = new float[n * n] };
         for (int z = 0; z < n; z++)
             for (int x = 0; x < n; x++)
-                m_buildData.m_baseHeights.Add(WorldGenerator.instance?.GetHeight(o.x + (x - m_width / 2 + 0.5f) * m_scale, o.z + (z - m_width / 2 + 0.5f) * m_scale) ?? 30f);
+                m_buildData.m_baseHeights.Add(WorldGenerator.instance?.GetHeight(o.x + (x - m_width / 2) * m_scale, o.z + (z - m_width / 2) * m_scale) ?? 30f);
     }
     public void WorldToVertex(Vector3 p, out int x, out int y)
     {
         var l = p - transform.position;
-        x = Mathf.RoundToInt(l.x / m_scale + m_width / 2 - 0.5f); y = Mathf.RoundToInt(l.z / m_scale + m_width / 2 - 0.5f);
+        x = Mathf.RoundToInt(l.x / m_scale + m_width / 2); y = Mathf.RoundToInt(l.z / m_scale + m_width / 2);
     }
     public float GetHeight(int x, int z)
     {
@@ -97,7 +98,7 @@ public class Heightmap : MonoBehaviour
     public float GetWorldHeight(Vector3 p)
     {
         var l = p - transform.position;
-        float fx = l.x / m_scale + m_width / 2 - 0.5f, fz = l.z / m_scale + m_width / 2 - 0.5f;
+        float fx = l.x / m_scale + m_width / 2, fz = l.z / m_scale + m_width / 2;
         int x = Mathf.FloorToInt(fx), z = Mathf.FloorToInt(fz); float tx = fx - x, tz = fz - z;
         float a = Mathf.Lerp(GetHeight(x, z), GetHeight(x + 1, z), tx), b = Mathf.Lerp(GetHeight(x, z + 1), GetHeight(x + 1, z + 1), tx);
         return Mathf.Lerp(a, b, tz);
