@@ -249,7 +249,9 @@ namespace WelroNor.PrimeSwampRevival {
         /// When inactive, the swamp tree renderers get back copies of the materials kept by
         /// SnapshotTrees, so later texture edits leave the snapshot untouched.
         /// </summary>
-        internal static void Apply() { TrackZone(); ApplyVegetation(); ApplyLocations(); ApplyClutter(); if (!PrimeSwampRevivalPlugin.Active) foreach (var pair in vanillaTrees) if (pair.Key) pair.Key.sharedMaterials = pair.Value.Select(m => m ? new Material(m) : null).ToArray(); }
+        internal static void Apply() { TrackZone(); ApplyVegetation(); ApplyLocations(); ApplyClutter(); if (!PrimeSwampRevivalPlugin.Active) foreach (var pair in vanillaTrees) if (pair.Key) pair.Key.sharedMaterials = Copies(pair.Value); }
+
+        private static Material[] Copies(Material[] materials) => materials.Select(m => m ? new Material(m) : null).ToArray();
 
         internal static void SnapshotTrees(ZNetScene scene) {
             // Snapshots of destroyed renderers are released, and their material copies are
@@ -260,7 +262,7 @@ namespace WelroNor.PrimeSwampRevival {
             if (!PrimeSwampRevivalPlugin.HasGraphics) return;
             // Copies of earlier snapshots are put back before scanning, so the prefabs carry their
             // original materials again.
-            foreach (var pair in vanillaTrees) if (pair.Key) pair.Key.sharedMaterials = pair.Value.Select(m => m ? new Material(m) : null).ToArray();
+            foreach (var pair in vanillaTrees) if (pair.Key) pair.Key.sharedMaterials = Copies(pair.Value);
             foreach (var prefab in scene.m_prefabs.Concat(scene.m_nonNetViewPrefabs)) {
                 if (!prefab || prefab.name.IndexOf("swamptree", System.StringComparison.OrdinalIgnoreCase) < 0) continue;
                 foreach (var renderer in prefab.GetComponentsInChildren<Renderer>(true)) {
