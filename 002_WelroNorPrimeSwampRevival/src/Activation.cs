@@ -38,7 +38,7 @@ internal static class ActivationPipeline
     /// <summary>
     /// Readiness also requires that the world captured by Step is still the current one.
     /// </summary>
-    internal static bool Ready => (bool)world && world == ZNet.instance && ActivationPolicy.ContentReady(drained, Integration.ContentApplied);
+    internal static bool Ready => world && world == ZNet.instance && ActivationPolicy.ContentReady(drained, Integration.ContentApplied);
 
     internal static void Step()
     {
@@ -374,7 +374,7 @@ internal static class BlueprintWitness
         var result = Object.Instantiate(prefab, point, rotation);
         if (current != null)
         {
-            if ((bool)result)
+            if (result)
                 current.Actual++;
             else
                 current.Invalid++;
@@ -439,7 +439,7 @@ internal static class Cinematic
 
     internal static void Tick()
     {
-        double ticks = (double)(PrimeSwampRevivalPlugin.Now - PrimeSwampRevivalPlugin.sequenceStart);
+        double ticks = PrimeSwampRevivalPlugin.Now - PrimeSwampRevivalPlugin.sequenceStart;
         double elapsed = ticks / TimeSpan.TicksPerSecond;
         if (!PrimeSwampRevivalPlugin.Playing || !Hud.instance || !MessageHud.instance)
         {

@@ -23,7 +23,7 @@ internal static long sequenceStart;
 internal static readonly Dictionary<ZDOID,long> BossOwners=new Dictionary<ZDOID,long>();
 ZRoutedRpc routed;ZNet world;Harmony harmony;
 internal static string Key=>PrimeSwampNPCsPlugin.RestorationStateKey;
-internal static bool Active=>(bool)(UnityEngine.Object)ZoneSystem.instance && ZoneSystem.instance.GetGlobalKey(Key);
+internal static bool Active=>ZoneSystem.instance && ZoneSystem.instance.GetGlobalKey(Key);
 /// <summary>
 /// 160,000,000 ticks is 16 s, the cinematic Duration.
 /// </summary>
@@ -32,7 +32,7 @@ internal static bool HasGraphics=>SystemInfo.graphicsDeviceType!=UnityEngine.Ren
 internal static bool VisualReady=>GenerationAllowed;
 internal static bool ContentReady=>PrimeSceneryRegistry.Ready && GenerationAllowed && ActivationPipeline.Ready;
 // ZNet.GetTime().Ticks is a stable elapsed-time domain for the world session.
-internal static long Now=>(bool)(UnityEngine.Object)ZNet.instance?ZNet.instance.GetTime().Ticks:0L;internal static bool Playing=>sequenceStart>0L && Now>=sequenceStart && Now<sequenceStart+160_000_000L;
+internal static long Now=>ZNet.instance?ZNet.instance.GetTime().Ticks:0L;internal static bool Playing=>sequenceStart>0L && Now>=sequenceStart && Now<sequenceStart+160_000_000L;
 void Awake(){
 // Clamped to 1–250 m, default 100.
 CinematicSafety.RadiusSetting=Config.Bind("Cinematic","HostileCleanupRadius",100f,new BepInEx.Configuration.ConfigDescription("Server-authoritative one-time hostile cleanup radius around each player receiving the cinematic, metres.",new BepInEx.Configuration.AcceptableValueRange<float>(1f,250f)));
@@ -40,7 +40,7 @@ Instance=this;
 PrimeSceneryRegistry.Install();
 PrimeNativeMusic.Load();
 // If MusicMan already exists, music is applied immediately.
-harmony=new Harmony(Id);harmony.PatchAll();Integration.Install(harmony);BiomeState.Install(harmony);FutureGeneration.Install(harmony);TextureCompatibility.Install(harmony);SimpleDiagnostics.Install();if((bool)(UnityEngine.Object)MusicMan.instance)PrimeNativeMusic.Apply(MusicMan.instance);Logger.LogInfo("0.1.14: restored Swamp generation waits for its configured vegetation table.");
+harmony=new Harmony(Id);harmony.PatchAll();Integration.Install(harmony);BiomeState.Install(harmony);FutureGeneration.Install(harmony);TextureCompatibility.Install(harmony);SimpleDiagnostics.Install();if(MusicMan.instance)PrimeNativeMusic.Apply(MusicMan.instance);Logger.LogInfo("0.1.14: restored Swamp generation waits for its configured vegetation table.");
 }
 internal void Note(string message)=>Logger.LogInfo(message);
 internal void ReportError(string message)=>Logger.LogError(message);
@@ -48,7 +48,7 @@ internal void ReportError(string message)=>Logger.LogError(message);
 /// Handlers are registered again whenever ZRoutedRpc.instance changes. A Dying report is kept only
 /// when the sender owns a live Bonemass ZDO.
 /// </summary>
-internal void EnsureRpc(){if(ZRoutedRpc.instance==null||routed==ZRoutedRpc.instance)return;routed=ZRoutedRpc.instance;routed.Register<ZDOID>("PrimeSwamp_BonemassDeath",DeathRequest);routed.Register<ZDOID>("PrimeSwamp_BonemassDying",(long sender,ZDOID id)=>{if(!(bool)(UnityEngine.Object)ZNet.instance||!ZNet.instance.IsServer())return;ZDO z=ZDOMan.instance?.GetZDO(id);if(z!=null&&z.GetPrefab()==StringExtensionMethods.GetStableHashCode("Bonemass")&&z.GetOwner()==sender)BossOwners[id]=sender;});routed.Register<long>("PrimeSwamp_Revival",BeginSequence);
+internal void EnsureRpc(){if(ZRoutedRpc.instance==null||routed==ZRoutedRpc.instance)return;routed=ZRoutedRpc.instance;routed.Register<ZDOID>("PrimeSwamp_BonemassDeath",DeathRequest);routed.Register<ZDOID>("PrimeSwamp_BonemassDying",(long sender,ZDOID id)=>{if(!ZNet.instance||!ZNet.instance.IsServer())return;ZDO z=ZDOMan.instance?.GetZDO(id);if(z!=null&&z.GetPrefab()==StringExtensionMethods.GetStableHashCode("Bonemass")&&z.GetOwner()==sender)BossOwners[id]=sender;});routed.Register<long>("PrimeSwamp_Revival",BeginSequence);
 // Safety packets are honoured only from the server peer.
 routed.Register<ZPackage>("PrimeSwamp_CinematicSafety",(long sender,ZPackage packet)=>{if(sender==Server(routed))CinematicSafety.Receive(packet);});}
 void Update(){EnsureRpc();
@@ -57,14 +57,14 @@ if(world!=ZNet.instance){world=ZNet.instance;sequenceStart=0;BossOwners.Clear();
 /// <summary>
 /// On the server a death with no recorded owner does nothing. Clients forward it to the server.
 /// </summary>
-internal void ReportDeath(ZDOID id){EnsureRpc();if(routed==null)return;if((bool)(UnityEngine.Object)ZNet.instance&&ZNet.instance.IsServer()){if(BossOwners.TryGetValue(id,out long owner))DeathRequest(owner,id);return;}routed.InvokeRoutedRPC(Server(routed),"PrimeSwamp_BonemassDeath",id);}
+internal void ReportDeath(ZDOID id){EnsureRpc();if(routed==null)return;if(ZNet.instance&&ZNet.instance.IsServer()){if(BossOwners.TryGetValue(id,out long owner))DeathRequest(owner,id);return;}routed.InvokeRoutedRPC(Server(routed),"PrimeSwamp_BonemassDeath",id);}
 /// <summary>
 /// The owner is recorded before forwarding so it is still known if the ZDO is destroyed first.
 /// </summary>
-internal void ObserveDeath(ZDOID id,long owner){BossOwners[id]=owner;EnsureRpc();if((bool)(UnityEngine.Object)ZNet.instance&&!ZNet.instance.IsServer())routed.InvokeRoutedRPC(Server(routed),"PrimeSwamp_BonemassDying",id);}
+internal void ObserveDeath(ZDOID id,long owner){BossOwners[id]=owner;EnsureRpc();if(ZNet.instance&&!ZNet.instance.IsServer())routed.InvokeRoutedRPC(Server(routed),"PrimeSwamp_BonemassDying",id);}
 void DeathRequest(long sender,ZDOID id){
 // Once sequenceStart is set, later deaths in this session are ignored.
-if(!(bool)(UnityEngine.Object)ZNet.instance||!ZNet.instance.IsServer()||!(bool)(UnityEngine.Object)ZoneSystem.instance||sequenceStart>0)return;
+if(!ZNet.instance||!ZNet.instance.IsServer()||!ZoneSystem.instance||sequenceStart>0)return;
 // Never commit restoration if authored scenery validation failed during this session.
 if(!PrimeSceneryRegistry.Ready){Logger.LogError("RESTORATION_BLOCKED scenery catalog not ready; world key was not changed.");return;}
 // If the boss ZDO is already gone, the owner recorded by the Dying RPC or the CheckDeath prefix
@@ -100,7 +100,7 @@ static class BonemassDeath
 /// Only the owning instance reports, and "(Clone)" is stripped before the name check.
 /// </summary>
 static void Prefix(Character __instance,out ZDOID __state)
-{__state=default;if(__instance.gameObject.name.Replace("(Clone)","").Trim()!="Bonemass")return;var nview=__instance.GetComponent<ZNetView>();if(!(bool)(UnityEngine.Object)nview||!nview.IsValid()||!nview.IsOwner())return;__state=nview.GetZDO().m_uid;PrimeSwampRevivalPlugin.Instance?.ObserveDeath(__state,nview.GetZDO().GetOwner());
+{__state=default;if(__instance.gameObject.name.Replace("(Clone)","").Trim()!="Bonemass")return;var nview=__instance.GetComponent<ZNetView>();if(!nview||!nview.IsValid()||!nview.IsOwner())return;__state=nview.GetZDO().m_uid;PrimeSwampRevivalPlugin.Instance?.ObserveDeath(__state,nview.GetZDO().GetOwner());
 }
 /// <summary>
 /// Lowest priority, so this postfix runs after other postfixes on OnDeath.
@@ -111,7 +111,7 @@ static void Postfix(ZDOID __state){if(__state!=default)PrimeSwampRevivalPlugin.I
 [HarmonyPatch(typeof(PrimeSwampNPCsPlugin),"RestorationReady",MethodType.Getter)]
 static class DeferredNpcRestoration{static void Postfix(ref bool __result)=>__result=__result&&(FutureGeneration.Current?.Restored??false);}
 [HarmonyPatch(typeof(Character),"CheckDeath")]
-static class ObserveBossOwner{static void Prefix(Character __instance){if(!(bool)(UnityEngine.Object)ZNet.instance||!ZNet.instance.IsServer()||!__instance.IsBoss()||__instance.gameObject.name.Replace("(Clone)","").Trim()!="Bonemass")return;var v=__instance.GetComponent<ZNetView>();if((bool)(UnityEngine.Object)v&&v.IsValid())PrimeSwampRevivalPlugin.BossOwners[v.GetZDO().m_uid]=v.GetZDO().GetOwner();}}
+static class ObserveBossOwner{static void Prefix(Character __instance){if(!ZNet.instance||!ZNet.instance.IsServer()||!__instance.IsBoss()||__instance.gameObject.name.Replace("(Clone)","").Trim()!="Bonemass")return;var v=__instance.GetComponent<ZNetView>();if(v&&v.IsValid())PrimeSwampRevivalPlugin.BossOwners[v.GetZDO().m_uid]=v.GetZDO().GetOwner();}}
 [HarmonyPatch(typeof(Character),"RPC_Damage")]
 static class BlackoutSafety{static bool Prefix(Character __instance)=>!__instance.IsPlayer()||!CinematicSafety.Active;}
 /// <summary>
@@ -160,12 +160,12 @@ internal static bool Ordinary(string name)=>!string.IsNullOrEmpty(name)&&(name.S
 internal static string Replacement(string source)=>!Ordinary(source)?null:source.StartsWith("Grave",StringComparison.Ordinal)||source.StartsWith("Runestone",StringComparison.Ordinal)?"PrimeSwampSquare1":source.StartsWith("SwampRuin",StringComparison.Ordinal)?(!source.EndsWith("2",StringComparison.Ordinal)?"PrimeSwampRuin1":"PrimeSwampRuin2"):source.StartsWith("SwampWell",StringComparison.Ordinal)?"PrimeSwampWell1":source.StartsWith("StoneTower",StringComparison.Ordinal)?"PrimeSwampTower1":source.StartsWith("SwampHut",StringComparison.Ordinal)?"PrimeSwampHut"+(source.Length>8&&char.IsDigit(source[8])?source[8].ToString():"1"):null;}
 internal static class SimpleDiagnostics
 {static readonly System.Func<ZoneSystem,Vector2s,bool> Generated=AccessTools.MethodDelegate<System.Func<ZoneSystem,Vector2s,bool>>(AccessTools.Method(typeof(ZoneSystem),"IsZoneGenerated"));internal static void Install(){
-new Terminal.ConsoleCommand("prime_revival_ambient","Read registered ambient prefabs and active dynamic spawn rules.",a=>{if(!(bool)(UnityEngine.Object)ZNetScene.instance)return;foreach(var p in new[]{"PrimeBoar","PrimeNeck","PrimeForestSpirit","Seagal","Fish1","Fish2"})a.Context.AddString(p+" registered="+((UnityEngine.Object)ZNetScene.instance.GetPrefab(p)!=(UnityEngine.Object)null));a.Context.AddString(Integration.AmbientSummary());a.Context.AddString("Custom bird/fish variants are NOT defined; Seagal/Fish1/Fish2 are the existing vanilla-prefab Swamp rules.");});
+new Terminal.ConsoleCommand("prime_revival_ambient","Read registered ambient prefabs and active dynamic spawn rules.",a=>{if(!ZNetScene.instance)return;foreach(var p in new[]{"PrimeBoar","PrimeNeck","PrimeForestSpirit","Seagal","Fish1","Fish2"})a.Context.AddString(p+" registered="+(ZNetScene.instance.GetPrefab(p)!=null));a.Context.AddString(Integration.AmbientSummary());a.Context.AddString("Custom bird/fish variants are NOT defined; Seagal/Fish1/Fish2 are the existing vanilla-prefab Swamp rules.");});
 new Terminal.ConsoleCommand("prime_revival_status","Read visual/future-generation state; migration permanently absent.",a=>a.Context.AddString("Revival 0.1.14 visualReady="+PrimeSwampRevivalPlugin.VisualReady+" contentReady="+PrimeSwampRevivalPlugin.ContentReady+" migration=REMOVED "+BlueprintWitness.Last));
-new Terminal.ConsoleCommand("prime_revival_zone","Read actual native zone generation state.",a=>{if(!(bool)(UnityEngine.Object)Player.m_localPlayer||!(bool)(UnityEngine.Object)ZoneSystem.instance)return;var z=ZoneSystem.GetZone(Player.m_localPlayer.transform.position);a.Context.AddString("zone="+z+" nativeGenerated="+Generated(ZoneSystem.instance,z)+" existing physical objects never retroactively changed");});
+new Terminal.ConsoleCommand("prime_revival_zone","Read actual native zone generation state.",a=>{if(!Player.m_localPlayer||!ZoneSystem.instance)return;var z=ZoneSystem.GetZone(Player.m_localPlayer.transform.position);a.Context.AddString("zone="+z+" nativeGenerated="+Generated(ZoneSystem.instance,z)+" existing physical objects never retroactively changed");});
 new Terminal.ConsoleCommand("prime_revival_preflight","Validate registered Prime blueprints without creating objects.",a=>{try{int n=0;foreach(var l in Integration.ConfiguredLocations.Where(l=>l.m_enable&&Integration.Name(l).StartsWith("PrimeSwamp",StringComparison.Ordinal))){int min=BlueprintWitness.Minimum(Integration.Name(l),null);n++;if(Integration.Name(l)=="PrimeSwampBogWitch1")a.Context.AddString("PrimeSwampBogWitch1 mandatory leaves="+min);}a.Context.AddString("PREFLIGHT PASS blueprints="+n);}catch(Exception e){a.Context.AddString("PREFLIGHT FAILED "+e.GetBaseException().Message);}});
 // Lists the eight instances nearest the player by squared distance.
-new Terminal.ConsoleCommand("prime_revival_audit","Read nearest reservations; placed flag alone is not physical verification.",a=>{if(!(bool)(UnityEngine.Object)Player.m_localPlayer||!(bool)(UnityEngine.Object)ZoneSystem.instance)return;foreach(var l in ZoneSystem.instance.m_locationInstances.Values.OrderBy(l=>(l.m_position-Player.m_localPlayer.transform.position).sqrMagnitude).Take(8))a.Context.AddString(Integration.Name(l.m_location)+" placed="+l.m_placed+" position="+l.m_position+" zoneGenerated="+Generated(ZoneSystem.instance,ZoneSystem.GetZone(l.m_position)));a.Context.AddString(BlueprintWitness.Last);});}}
+new Terminal.ConsoleCommand("prime_revival_audit","Read nearest reservations; placed flag alone is not physical verification.",a=>{if(!Player.m_localPlayer||!ZoneSystem.instance)return;foreach(var l in ZoneSystem.instance.m_locationInstances.Values.OrderBy(l=>(l.m_position-Player.m_localPlayer.transform.position).sqrMagnitude).Take(8))a.Context.AddString(Integration.Name(l.m_location)+" placed="+l.m_placed+" position="+l.m_position+" zoneGenerated="+Generated(ZoneSystem.instance,ZoneSystem.GetZone(l.m_position)));a.Context.AddString(BlueprintWitness.Last);});}}
 // Keep native dependency planning intact while enforcing same-named spacing in
 // linear time. The only semantic difference is not evaluating the identical
 // name against the same location instance repeatedly within one allocation.
