@@ -37,7 +37,7 @@ internal static class NpcClothingPolicy
             result.Armor = saved.Armor;
             return;
         }
-        OutfitDefinition saved_tunic = null;
+        OutfitDefinition savedTunic = null;
         // Takes the first outfit in definition order with the saved gender whose chest appears in
         // the saved armor.
         foreach (var outfit in definition.Outfits)
@@ -48,20 +48,20 @@ internal static class NpcClothingPolicy
                     saved.Armor ?? Array.Empty<string>(),
                     outfit.Chest) >= 0)
             {
-                saved_tunic = outfit;
+                savedTunic = outfit;
                 break;
             }
         }
         var components = new List<string>();
-        if (saved_tunic != null)
+        if (savedTunic != null)
         {
-            if (saved_tunic.Chest != "")
+            if (savedTunic.Chest != "")
             {
-                components.Add(saved_tunic.Chest);
+                components.Add(savedTunic.Chest);
             }
-            if (saved_tunic.Legs != "")
+            if (savedTunic.Legs != "")
             {
-                components.Add(saved_tunic.Legs);
+                components.Add(savedTunic.Legs);
             }
         }
         else
@@ -77,14 +77,14 @@ internal static class NpcClothingPolicy
             }
         }
         // At most one helmet is kept: the first saved one that is still listed for that gender.
-        var saved_helmets = saved.Gender == 0
+        var savedHelmets = saved.Gender == 0
             ? definition.MaleHelmets
             : definition.FemaleHelmets;
         foreach (var item in saved.Armor ?? Array.Empty<string>())
         {
             if (item.StartsWith("Helmet", StringComparison.Ordinal) &&
                 Array.IndexOf(
-                    saved_helmets ?? Array.Empty<string>(),
+                    savedHelmets ?? Array.Empty<string>(),
                     item) >= 0)
             {
                 components.Add(item);

@@ -500,18 +500,18 @@ namespace WelroNor.PrimeSwampNPCs {
             // and retry on a later tick until the owner's record arrives.
             if (string.IsNullOrEmpty(saved) || zdo.GetInt("PrimeNPC_lookVersion", 0) < currentLook) {
                 if (!View.IsOwner()) return false;
-                AppearanceRecord saved_record = null;
+                AppearanceRecord savedRecord = null;
                 // An unreadable record is treated as absent, so a fresh look is rolled instead of
                 // failing.
-                try { if (!string.IsNullOrEmpty(saved)) saved_record = Newtonsoft.Json.JsonConvert.DeserializeObject<AppearanceRecord>(saved); }
+                try { if (!string.IsNullOrEmpty(saved)) savedRecord = Newtonsoft.Json.JsonConvert.DeserializeObject<AppearanceRecord>(saved); }
                 catch (Newtonsoft.Json.JsonException) { }
                 // Gender is carried over from the old record, or from the gender key, so a version
                 // bump does not change the model.
-                Look = MakeAppearance(saved_record != null ? saved_record.Gender : zdo.GetInt("PrimeNPC_gender", Definition.Gender));
-                if (saved_record != null) NpcClothingPolicy.Migrate(Definition, saved_record, Look);
+                Look = MakeAppearance(savedRecord != null ? savedRecord.Gender : zdo.GetInt("PrimeNPC_gender", Definition.Gender));
+                if (savedRecord != null) NpcClothingPolicy.Migrate(Definition, savedRecord, Look);
                 // A non-negative stored CombatArmor is kept; otherwise protection is computed from
                 // the old protection items, the old armor, or the new look's items, in that order.
-                Look.CombatArmor = saved_record != null && saved_record.CombatArmor >= 0f ? saved_record.CombatArmor : NpcCosmetics.Protection(Definition.BaseArmor, (saved_record != null ? saved_record.ProtectionItems ?? saved_record.Armor : null) ?? Look.ProtectionItems, SourceArmor);
+                Look.CombatArmor = savedRecord != null && savedRecord.CombatArmor >= 0f ? savedRecord.CombatArmor : NpcCosmetics.Protection(Definition.BaseArmor, (savedRecord != null ? savedRecord.ProtectionItems ?? savedRecord.Armor : null) ?? Look.ProtectionItems, SourceArmor);
                 zdo.Set("PrimeNPC_appearance", Newtonsoft.Json.JsonConvert.SerializeObject(Look));
                 zdo.Set("PrimeNPC_lookVersion", currentLook);
             }

@@ -7,8 +7,8 @@ internal static class NpcStabilizationPolicy {
     /// </summary>
     internal static string[] IronVisuals(string[] saved) {
         var values = new System.Collections.Generic.List<string>{ "ArmorIronChest", "ArmorIronLegs" };
-        foreach (string saved_piece in saved ?? System.Array.Empty<string>())
-            if (saved_piece == "HelmetIron" && !values.Contains(saved_piece)) values.Add(saved_piece);
+        foreach (string savedPiece in saved ?? System.Array.Empty<string>())
+            if (savedPiece == "HelmetIron" && !values.Contains(savedPiece)) values.Add(savedPiece);
         return values.ToArray();
     }
     /// <summary>
