@@ -21,10 +21,9 @@ namespace WelroNor.PrimeSwampNPCs
         {
             // Shallow copy, so reassigning m_prefab on the copy leaves the Player's shared effect
             // data untouched.
-            var copy = (EffectList.EffectData)typeof(object)
+            return (EffectList.EffectData)typeof(object)
                 .GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic)
                 .Invoke(source, null);
-            return copy;
         }
         internal static void RegisterRagdoll()
         {

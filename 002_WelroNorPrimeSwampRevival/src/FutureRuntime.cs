@@ -114,7 +114,7 @@ namespace WelroNor.PrimeSwampRevival {
             readonly long start = Stopwatch.GetTimestamp();
             readonly Work previous;
             internal Work(string value) {
-                bool admitted = CanStart; name = value; previous = current; current = this; Last = name;
+                _ = CanStart; name = value; previous = current; current = this; Last = name;
                 PrimeSwampRevivalPlugin.Instance?.Note("WORK_START " + name + " frame=" + Time.frameCount);
             }
             internal double Elapsed => (Stopwatch.GetTimestamp() - start) * 1000.0 / Stopwatch.Frequency;

@@ -156,7 +156,7 @@ namespace WelroNor.PrimeSwampRevival {
                 foreach (var e in spawns[key])
                     if (e.m_prefab && AmbientPolicy.Selected(e.m_prefab.name, (e.m_biome & Heightmap.Biome.Swamp) != 0))
                         wildlifeHashes.Add(e.m_prefab.name.GetStableHashCode());
-                key.m_spawners = Merge(spawns[key], (List<SpawnSystem.SpawnData>)t.GetField("Item2").GetValue(item), "m_biome");
+                key.m_spawners = Merge(spawns[key], table, "m_biome");
                 preparedSpawns[key] = key.m_spawners;
             }
             if (PrimeSwampRevivalPlugin.ContentReady) ApplyAmbientSpawns();
@@ -269,7 +269,7 @@ namespace WelroNor.PrimeSwampRevival {
                     if (vanillaTrees.ContainsKey(renderer)) continue;
                     // The materials are copied, so later edits to the renderer's materials do not
                     // reach the snapshot.
-                    vanillaTrees[renderer] = renderer.sharedMaterials.Select(m => { if (!m) return null; var n = new Material(m); return n; }).ToArray();
+                    vanillaTrees[renderer] = Copies(renderer.sharedMaterials);
                 }
             }
         }
@@ -295,24 +295,21 @@ namespace WelroNor.PrimeSwampRevival {
             if (ZNetScene.instance) foreach (var root in ZNetScene.instance.m_prefabs.Concat(ZNetScene.instance.m_nonNetViewPrefabs)) if (root) roots.Add(root);
             if (ClutterSystem.instance) foreach (var clutter in ClutterSystem.instance.m_clutter) if (clutter.m_prefab) roots.Add(clutter.m_prefab);
             foreach (var root in roots.Where(r => r && r.name.IndexOf("swamptree", System.StringComparison.OrdinalIgnoreCase) >= 0)) {
-                var saved = root;
                 // The work runs later, so each step checks that the object still exists.
-                if (replace != null && saved.name != "_NetSceneRoot") yield return new ScheduledWork("textures/prefab=" + saved.name, () => { if (saved) replace.Invoke(null, new object[] { saved, saved.name, "object" }); });
+                if (replace != null && root.name != "_NetSceneRoot") yield return new ScheduledWork("textures/prefab=" + root.name, () => { if (root) replace.Invoke(null, new object[] { root, root.name, "object" }); });
             }
             if (instance == null || !ZNetScene.instance) yield break;
             yield return new ScheduledWork("trees/cache", () => AccessTools.Method(AccessTools.Field(trees, "prepared").FieldType, "Clear").Invoke(AccessTools.Field(trees, "prepared").GetValue(instance), null));
             var prepare = AccessTools.Method(trees, "PrepareGraph", new[] { typeof(GameObject) });
             foreach (var root in roots.Where(r => r && r.name.IndexOf("swamptree", System.StringComparison.OrdinalIgnoreCase) >= 0)) {
-                var saved = root;
-                yield return new ScheduledWork("trees/prefab=" + saved.name, () => { if (saved) prepare.Invoke(instance, new object[] { saved }); });
+                yield return new ScheduledWork("trees/prefab=" + root.name, () => { if (root) prepare.Invoke(instance, new object[] { root }); });
             }
             // Live instances are copied to an array, because the scene dictionary can change
             // before the queued work runs.
             var instances = ((IDictionary<ZDO, ZNetView>)AccessTools.Field(typeof(ZNetScene), "m_instances").GetValue(ZNetScene.instance)).Values.ToArray();
             foreach (var created in instances) {
                 if (!created || created.gameObject.name.IndexOf("swamptree", System.StringComparison.OrdinalIgnoreCase) < 0) continue;
-                var saved = created;
-                yield return new ScheduledWork("trees/live=" + saved.GetZDO()?.m_uid, () => { if (saved) AccessTools.Method(trees, "OnCreated").Invoke(instance, new object[] { saved.gameObject, "revival" }); });
+                yield return new ScheduledWork("trees/live=" + created.GetZDO()?.m_uid, () => { if (created) AccessTools.Method(trees, "OnCreated").Invoke(instance, new object[] { created.gameObject, "revival" }); });
             }
         }
         internal static IReadOnlyList<ZoneSystem.ZoneLocation> ConfiguredLocations => locations;
