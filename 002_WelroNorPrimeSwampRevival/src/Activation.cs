@@ -476,11 +476,11 @@ internal static class Cinematic
             if (AccessTools.Field(typeof(Hud), progress)?.GetValue(Hud.instance) is GameObject bar && bar)
                 bar.SetActive(false);
         int messageStage = RevivalPolicy.Message(elapsed);
-        text.text = messageStage == 1 ? "An ancient corruption begins to fade…" :
-            messageStage == 2 ? "Slowly, life returns to the wetlands…" : "";
+        text.text = messageStage == 1 ? RevivalPolicy.First :
+            messageStage == 2 ? RevivalPolicy.Second : "";
         text.alpha = Mathf.SmoothStep(0f, 1f, RevivalPolicy.TextAlpha(elapsed));
         // Morning music is triggered once, 14 seconds in, unless it is already playing.
-        if (elapsed >= 14.0 && !musicPlayed)
+        if (elapsed >= RevivalPolicy.Reveal && !musicPlayed)
         {
             musicPlayed = true;
             if (MusicMan.instance)

@@ -91,7 +91,7 @@ internal static class CinematicSafety
             }
         }
         PrimeSwampRevivalPlugin.Instance?.Note("HOSTILE_CLEANUP beforeFade=True nativeDeathCompleted=True areas=" + areas.Count + " radius=" + radius + " removed=" + removedCount + " elapsedMs=" + watch.Elapsed.TotalMilliseconds.ToString("F2", System.Globalization.CultureInfo.InvariantCulture));
-        if (watch.Elapsed.TotalMilliseconds > 4d) PrimeSwampRevivalPlugin.Instance?.Note("BUDGET_WARNING one-time local hostile cleanup elapsedMs=" + watch.Elapsed.TotalMilliseconds.ToString("F2", System.Globalization.CultureInfo.InvariantCulture));
+        if (watch.Elapsed.TotalMilliseconds > ActivationPolicy.FrameMilliseconds) PrimeSwampRevivalPlugin.Instance?.Note("BUDGET_WARNING one-time local hostile cleanup elapsedMs=" + watch.Elapsed.TotalMilliseconds.ToString("F2", System.Globalization.CultureInfo.InvariantCulture));
         // The packet carries the server's areas so that clients guard the same places.
         return CinematicSafetyPacket.Write(start, radius, areas);
     }

@@ -124,7 +124,7 @@ namespace WelroNor.PrimeSwampRevival {
                 if (previous == null) allowance.Charge(ms);
                 PrimeSwampRevivalPlugin.Instance?.Note("WORK_END " + name + " elapsedMs=" +
                     ms.ToString("F2", CultureInfo.InvariantCulture));
-                if (ms > 4.0) PrimeSwampRevivalPlugin.Instance?.Note("BUDGET_WARNING " + name +
+                if (ms > ActivationPolicy.FrameMilliseconds) PrimeSwampRevivalPlugin.Instance?.Note("BUDGET_WARNING " + name +
                     " elapsedMs=" + ms.ToString("F2", CultureInfo.InvariantCulture) +
                     " targetMs=4 atomic engine call or batch exceeded target");
             }

@@ -141,7 +141,7 @@ namespace WelroNor.PrimeSwampRevival {
                 // Only clear areas centred within 0.1 units of the tower, measured horizontally,
                 // are narrowed. Min leaves smaller radii unchanged.
                 if (delta.sqrMagnitude < 0.01f)
-                    Radius.SetValue(area, Mathf.Min((float)Radius.GetValue(area), 6f));
+                    Radius.SetValue(area, Mathf.Min((float)Radius.GetValue(area), LocationTerrainPolicy.TowerClearRadius));
             }
         }
     }

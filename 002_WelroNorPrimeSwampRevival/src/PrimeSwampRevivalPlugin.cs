@@ -10,7 +10,7 @@ using UnityEngine;
 using WelroNor.PrimeSwampNPCs;
 namespace WelroNor.PrimeSwampRevival;
 [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod,VersionStrictness.Patch)]
-[BepInPlugin(Id,"Prime Swamp Revival","0.1.14")][BepInDependency(Jotunn.Main.ModGuid,"2.30.2")][BepInDependency("com.prime.swampnpcs","0.1.9")][BepInDependency("expand_world_data",BepInDependency.DependencyFlags.HardDependency)][BepInDependency("com.primeswamp.trees","0.4.2")][BepInDependency("cjayride.CustomTextures",BepInDependency.DependencyFlags.SoftDependency)]
+[BepInPlugin(Id,"Prime Swamp Revival","0.1.14")][BepInDependency(Jotunn.Main.ModGuid,"2.30.2")][BepInDependency(PrimeSwampNPCsPlugin.Id,"0.1.9")][BepInDependency("expand_world_data",BepInDependency.DependencyFlags.HardDependency)][BepInDependency("com.primeswamp.trees","0.4.2")][BepInDependency("cjayride.CustomTextures",BepInDependency.DependencyFlags.SoftDependency)]
 public sealed class PrimeSwampRevivalPlugin:BaseUnityPlugin
 {
 internal const string Id="com.prime.swamprevival";
