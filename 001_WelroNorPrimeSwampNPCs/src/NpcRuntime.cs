@@ -179,8 +179,8 @@ namespace WelroNor.PrimeSwampNPCs {
             // While fleeing a provoker, the resident goes home if it is over 3 m from home or the
             // danger is over 5 m from home. It runs from the danger only when well inside the
             // radius (3 m margin), and otherwise heads home.
-            if (fleeing && danger && Provoked(danger)) { Equip(false); if (Vector3.Distance(transform.position, Home) > 3f || Vector3.Distance(danger.transform.position, Home) > 5f) MoveHome(AI, dt, Home, 2f, true); else if (Vector3.Distance(transform.position, Home) < Definition.DefenseRadius - 3f) RunAway(AI, dt, danger.transform.position); else MoveHome(AI, dt, Home, 2f, true); }
-            else if (returning && MoveHome(AI, dt, Home, 2f, true)) returning = false;
+            if (fleeing && danger && Provoked(danger)) { Equip(false); if (Vector3.Distance(transform.position, Home) > 3f || Vector3.Distance(danger.transform.position, Home) > 5f) MoveTo(AI, dt, Home, 2f, true); else if (Vector3.Distance(transform.position, Home) < Definition.DefenseRadius - 3f) RunAway(AI, dt, danger.transform.position); else MoveTo(AI, dt, Home, 2f, true); }
+            else if (returning && MoveTo(AI, dt, Home, 2f, true)) returning = false;
         }
         internal void DamageAccepted(Character attacker) {
             if (!attacker || !View || !View.IsValid() || !View.IsOwner() || Human.IsDead()) return;
@@ -295,7 +295,7 @@ namespace WelroNor.PrimeSwampNPCs {
             // Straying outside the work radius cancels any pose and walks back home.
             if (outside.sqrMagnitude > radius * radius) { CancelIfWorking(); farmClock.BeginWalk(settings.WalkTimeoutSeconds); farmDestination = Home; }
             bool reached = false;
-            if (farmClock.Phase == FarmerPhase.Walking) reached = MoveHome(AI, dt, farmDestination, 0.7f, false); else FarmStop(AI);
+            if (farmClock.Phase == FarmerPhase.Walking) reached = MoveTo(AI, dt, farmDestination, 0.7f, false); else FarmStop(AI);
             // On arrival the shore is found again from where the resident really stands.
             if (reached && settings.Mode == "Fishing") civilianShore = FindCivilianShore(transform.position, settings, out civilianWaterFacing);
             FarmerPhase before = farmClock.Phase;
@@ -422,7 +422,7 @@ namespace WelroNor.PrimeSwampNPCs {
             if (facing.sqrMagnitude > .001f) Human.SetLookDir(facing.normalized);
             if (Human.StartAttack(target, false)) PrimeSwampNPCsPlugin.Log(Profession + ": native player melee started at contact distance " + gap.ToString("F2"));
         }
-        static readonly Func<BaseAI, float, Vector3, float, bool, bool> MoveHome =
+        static readonly Func<BaseAI, float, Vector3, float, bool, bool> MoveTo =
             AccessTools.MethodDelegate<Func<BaseAI, float, Vector3, float, bool, bool>>(AccessTools.Method(typeof(BaseAI), "MoveTo", new[] { typeof(float), typeof(Vector3), typeof(float), typeof(bool) }));
         static readonly Func<BaseAI, float, Vector3, bool> RunAway =
             AccessTools.MethodDelegate<Func<BaseAI, float, Vector3, bool>>(AccessTools.Method(typeof(BaseAI), "Flee"));
@@ -786,13 +786,13 @@ namespace WelroNor.PrimeSwampNPCs {
             // otherwise.
             if (!NpcFinalPolicy.BathInside(outside.x, outside.z, radius)) {
                 Vector3 home = Home;
-                if (BathDestinationSafe(ref home)) MoveHome(AI, dt, home, .5f, urgent);
+                if (BathDestinationSafe(ref home)) MoveTo(AI, dt, home, .5f, urgent);
                 else FarmStop(AI);
                 return;
             }
             // In combat the resident stops rather than follow a hostile outside the bath area.
             if (InCombat) { bathClock.Advance(0f, true, false, 0f, 0f, false); Character hostile = AI.GetTargetCreature(); if (hostile) { Vector3 away = hostile.transform.position - Home; if (!NpcFinalPolicy.BathInside(away.x, away.z, radius)) FarmStop(AI); } return; }
-            bool reached = bathClock.Phase == FarmerPhase.Walking && MoveHome(AI, dt, bathDestination, .5f, urgent);
+            bool reached = bathClock.Phase == FarmerPhase.Walking && MoveTo(AI, dt, bathDestination, .5f, urgent);
             if (bathClock.Phase != FarmerPhase.Walking) FarmStop(AI);
             float rest = reached ? FarmDuration(settings.IdleMinimumSeconds, settings.IdleMaximumSeconds) : 0f;
             bathClock.Advance(dt, false, reached, rest, 0f, false);
